@@ -1,4 +1,3 @@
-using CommonFunctionality.Enumerations;
 using System;
 using System.Linq;
 

@@ -244,7 +244,7 @@ namespace HWTCLib
         {
             // The enum value is sent in the first byte only, so only its low eight bits reach the
             // device.
-            return Create(HWTCCommandType.SETECOMODE, new byte[] { (byte)EcoMode, 0, 0, 0 });
+            return Create(HWTCCommandType.LEGIONELLA, new byte[] { (byte)EcoMode, 0, 0, 0 });
         }
 
         /// <summary>

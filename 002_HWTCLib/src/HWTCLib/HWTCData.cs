@@ -3,7 +3,6 @@ using System.Text.RegularExpressions;
 using System.Globalization;
 using System.IO.Ports;
 using System.Collections.Generic;
-using LoggerLib.Helpers;
 
 namespace HWTCLib
 {
