@@ -255,59 +255,59 @@ namespace PririTra
                         {
 
                             #region SETTINGS
-                            case HWTCCommandType.SetSetPoint:
+                            case HWTCCommandType.SETPOINT:
                                 HandleResultDouble(t, e.hwtc_param.SetPoint);
                                 break;
 
-                            case HWTCCommandType.SetPressure:
+                            case HWTCCommandType.PRESSURE:
                                 HandleResultPressure(t, e.hwtc_param.PressureMode, e.hwtc_param.Pressure);
                                 break;
 
-                            case HWTCCommandType.SetWarmupBoost:
+                            case HWTCCommandType.WARMUPBOOST:
                                 HandleResultDouble(t, e.hwtc_param.WarmupBoost);
                                 break;
 
-                            case HWTCCommandType.SetLegionella:
+                            case HWTCCommandType.LEGIONELLA:
                                 HandleResultLegionella(t, e.hwtc_param.EcoMode);
                                 break;
 
-                            case HWTCCommandType.SetDHReturnLimit:
+                            case HWTCCommandType.DHRETURNLIMIT:
                                 HandleResultDouble(t, e.hwtc_param.DHReturnLimit);
                                 break;
 
-                            case HWTCCommandType.SetHESupply:
+                            case HWTCCommandType.HESUPPLY:
                                 HandleResultDouble(t, e.hwtc_param.HESupply);
                                 break;
 
-                            case HWTCCommandType.SetPumpTimeout:
+                            case HWTCCommandType.SETPUMPTIMEOUT:
                                 HandleResultInt32(t, e.hwtc_param.PumpTimeout);
                                 break;
 
-                            case HWTCCommandType.SetAntiLegionella:
+                            case HWTCCommandType.SETDHWEXCHANGERANTILEGIONELLA:
                                 HandleResultBool(t, Convert.ToBoolean(e.hwtc_param.DHWExchangerAntiLegionella));
                                 break;
 
-                            case HWTCCommandType.SetEcoHeatTime:
+                            case HWTCCommandType.SETDHWEXCHANGERECOHEAT_TIME:
                                 HandleResultInt32(t, e.hwtc_param.DHWExchangerEcoHeatTime);
                                 break;
 
-                            case HWTCCommandType.SetEcoHeatTemperature:
+                            case HWTCCommandType.SETDHWEXCHANGERECOHEAT_TEMPERATURE:
                                 HandleResultDouble(t, e.hwtc_param.DHWExchangerEcoHeatTemperature);
                                 break;
 
-                            case HWTCCommandType.SetHeaterCurveK:
+                            case HWTCCommandType.SETHEATERCURVE_K:
                                 HandleResultDouble(t, e.hwtc_param.CHHeaterCurveSlope);
                                 break;
 
-                            case HWTCCommandType.SetHeaterCurveOffset:
+                            case HWTCCommandType.SETHEATERCURVE_OFFSET:
                                 HandleResultDouble(t, e.hwtc_param.CHHeaterCurveDisplacement);
                                 break;
 
-                            case HWTCCommandType.SetPumpProtection:
+                            case HWTCCommandType.SETPUMPPROTECTION:
                                 HandleResultBool(t, e.hwtc_param.PumpProtection);
                                 break;
 
-                            case HWTCCommandType.GetParam:
+                            case HWTCCommandType.GETPARAM:
                                 t.Finish();
                                 break;
                                 #endregion

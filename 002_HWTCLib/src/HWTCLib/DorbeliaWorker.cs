@@ -302,7 +302,7 @@ namespace HWTCLib
             string FileStamp = DateTime.Now.ToString("yyyy_MM_dd_h_mm_ss");
             if (_path.Length > 0)
             {
-                destFileName = _path + "\\hwtc_log_dorbelia_" + FileStamp + ".csv";
+                destFileName = _path + Path.DirectorySeparatorChar + "hwtc_log_dorbelia_" + FileStamp + ".csv";
             }
             else
             {

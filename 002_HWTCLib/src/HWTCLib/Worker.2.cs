@@ -456,10 +456,10 @@ namespace HWTCLib
             // Create new file
             string filename = "";
             string date = System.DateTime.Now.ToString("yyyy_MM_dd_h_mm_ss");
-            // The path is joined with a backslash, so it should be given without a trailing one.
+            // The path is joined with the directory separator, so it should be given without a trailing one.
             if (_path.Length > 0)
             {                                                                                      
-                filename = _path + "\\hwtc_log_" + date + ".csv";  //Wrote File path
+                filename = _path + Path.DirectorySeparatorChar + "hwtc_log_" + date + ".csv";  //Wrote File path
             }
             else
             {
