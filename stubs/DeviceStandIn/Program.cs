@@ -7,7 +7,7 @@
  * for GETPARAM, SET commands change the value they name, CLEARCOUNTERS zeroes the counters, STORE
  * is accepted. "dorbelia" mode writes the binary measurement frames that DorbeliaWorker decodes,
  * each frame in two writes. The second argument is the tick in milliseconds, the third the version
- * string of the PARAM record. It ends when stdin closes.
+ * string of the PARAM record. It ends when stdin or stdout closes.
  */
 using System;
 using System.Collections.Generic;
@@ -109,18 +109,31 @@ namespace DeviceStandIn
             byte[] f = { 0x72, 0x08, 0x01, 0x80, dataId, (byte)(raw >> 8), (byte)raw, 0 };
             for (int i = 0; i < 7; i++)
                 f[7] += f[i];
-            Output.Write(f, 0, 3);
-            Output.Flush();
+            Send(f, 0, 3);
             Thread.Sleep(20);
-            Output.Write(f, 3, 5);
-            Output.Flush();
+            Send(f, 3, 5);
         }
 
         static void WriteLine(string line)
         {
             byte[] b = Encoding.ASCII.GetBytes(line + "\r\n");
-            Output.Write(b, 0, b.Length);
-            Output.Flush();
+            Send(b, 0, b.Length);
+        }
+
+        /// <summary>
+        /// Once the other end of the port has gone, the stand-in stops.
+        /// </summary>
+        static void Send(byte[] b, int offset, int count)
+        {
+            try
+            {
+                Output.Write(b, offset, count);
+                Output.Flush();
+            }
+            catch (IOException)
+            {
+                Running = false;
+            }
         }
 
         /// <summary>

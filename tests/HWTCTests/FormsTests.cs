@@ -1,0 +1,55 @@
+using HWTCLib;
+using System.IO;
+using System.Windows.Forms;
+using Xunit;
+
+namespace HWTCTests
+{
+    public class FormsTests
+    {
+        static int Type(PasswordChecker checker, string keys)
+        {
+            int unlocked = 0;
+            foreach (char key in keys)
+                unlocked += checker.AddKey(new KeyEventArgs((Keys)key));
+            return unlocked;
+        }
+
+        static readonly KeyEventArgs CtrlH = new KeyEventArgs(Keys.Control | Keys.H);
+
+        [Fact]
+        public void CtrlHThenThePasswordUnlocksOnce()
+        {
+            PasswordChecker checker = new PasswordChecker();
+            Assert.Equal(0, Type(checker, "PASSWORD"));
+            Assert.Equal(0, checker.AddKey(CtrlH));
+            Assert.Equal(1, Type(checker, "PASSWORD"));
+            Assert.Equal(0, Type(checker, "PASSWORD"));
+        }
+
+        [Fact]
+        public void WrongSequenceResetsAndCtrlKeysAreIgnored()
+        {
+            PasswordChecker checker = new PasswordChecker();
+            checker.AddKey(CtrlH);
+            Assert.Equal(0, Type(checker, "PASSWORX"));
+            Assert.Equal(0, Type(checker, "PASSWORD"));
+            checker.AddKey(CtrlH);
+            Assert.Equal(0, checker.AddKey(new KeyEventArgs(Keys.Control | Keys.P)));
+            Assert.Equal(1, Type(checker, "PASSWORD"));
+        }
+
+        [Fact]
+        public void TextWrittenReachesTheRichTextBox()
+        {
+            Directory.SetCurrentDirectory(Pty.NewDir());
+            using (RichTextBox box = new RichTextBox())
+            {
+                TextBoxStreamWriter writer = new TextBoxStreamWriter(box);
+                writer.Write("valve open");
+                writer.Write(" {0}%", 40);
+                Assert.Equal("valve open 40%", box.Text);
+            }
+        }
+    }
+}
