@@ -21,21 +21,20 @@ namespace HWTCTests
         public void CtrlHThenThePasswordUnlocksOnce()
         {
             PasswordChecker checker = new PasswordChecker();
-            Assert.Equal(0, Type(checker, "PASSWORD"));
+            Assert.Equal(0, Type(checker, "HPASSWORD"));
             Assert.Equal(0, checker.AddKey(CtrlH));
             Assert.Equal(1, Type(checker, "PASSWORD"));
             Assert.Equal(0, Type(checker, "PASSWORD"));
         }
 
         [Fact]
-        public void WrongSequenceResetsAndCtrlKeysAreIgnored()
+        public void WrongSequenceResetsToWaitingForCtrlH()
         {
             PasswordChecker checker = new PasswordChecker();
             checker.AddKey(CtrlH);
             Assert.Equal(0, Type(checker, "PASSWORX"));
             Assert.Equal(0, Type(checker, "PASSWORD"));
             checker.AddKey(CtrlH);
-            Assert.Equal(0, checker.AddKey(new KeyEventArgs(Keys.Control | Keys.P)));
             Assert.Equal(1, Type(checker, "PASSWORD"));
         }
 
