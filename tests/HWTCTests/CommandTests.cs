@@ -9,22 +9,27 @@ using Xunit;
 namespace HWTCTests
 {
     /// <summary>
-    /// A Worker whose port ends in a file, so the bytes that SendCommand writes can be read back.
+    /// A Worker on a port whose other end is the device stand-in, or a file that keeps the bytes
+    /// that SendCommand writes. The stand-in answers each command frame with a SYNC line, which
+    /// the Worker hands to its log.
     /// </summary>
-    class CapturePort : IDisposable
+    class PortWorker : IDisposable
     {
         public Worker Worker = new Worker();
+        public List<string> Synced = new List<string>();
         private string _file;
         private Pty _pty;
         private Thread _thread;
 
-        public CapturePort()
+        public PortWorker(bool device)
         {
             string dir = Pty.NewDir();
+            string port = Path.Combine(dir, "COM7");
             _file = Path.Combine(dir, "sent.bin");
-            _pty = Pty.Capture(Path.Combine(dir, "COM7"), _file);
-            Worker.ComPort = Path.Combine(dir, "COM7");
+            _pty = device ? Pty.Device(port, "text", 200) : Pty.Capture(port, _file);
+            Worker.ComPort = port;
             Worker.SetPath(dir);
+            Worker.Logging += (level, message) => { if (message.StartsWith("SYNC,")) lock (Synced) Synced.Add(message); };
             _thread = new Thread(Worker.DoWork);
             _thread.Start();
             Pty.WaitFor(() => Worker.SendData(new byte[0]), 5000);
@@ -34,6 +39,13 @@ namespace HWTCTests
         {
             Pty.WaitFor(() => File.Exists(_file) && new FileInfo(_file).Length >= length, 3000);
             return File.Exists(_file) ? File.ReadAllBytes(_file) : new byte[0];
+        }
+
+        public int SyncedAfter(int milliseconds)
+        {
+            Thread.Sleep(milliseconds);
+            lock (Synced)
+                return Synced.Count;
         }
 
         public void Dispose()
@@ -76,7 +88,7 @@ namespace HWTCTests
                 .Concat(Frame(HWTCCommandType.CLEARCOUNTERS, 0xFF, 0xFF, 0xFF, 0xFF))
                 .Concat(Frame(HWTCCommandType.LEGIONELLA, 2, 0, 0, 0))
                 .Concat(Frame(HWTCCommandType.GETPARAM, 0, 0, 0, 0)).ToArray();
-            using (CapturePort port = new CapturePort())
+            using (PortWorker port = new PortWorker(false))
             {
                 foreach (HWTCCommand command in commands)
                     Assert.True(port.Worker.SendCommand(command));
@@ -89,20 +101,20 @@ namespace HWTCTests
         [Fact]
         public void TaskResendsOnTimeoutThenEndsInError()
         {
-            using (CapturePort port = new CapturePort())
+            using (PortWorker port = new PortWorker(true))
             {
-                HWTCCommandTask task = new HWTCCommandTask(port.Worker, HWTCCommand.CreateCommand_GetParam(), TimeSpan.FromMilliseconds(150), 2);
+                HWTCCommandTask task = new HWTCCommandTask(port.Worker, HWTCCommand.CreateCommand_SetPoint(50), TimeSpan.FromMilliseconds(200), 2);
                 task.Start();
                 Assert.True(Pty.WaitFor(() => task.State == HWTCCommandTask.TaskState.Error, 3000));
-                Thread.Sleep(400);
-                Assert.Equal(30, port.Sent(30).Length);
+                Assert.Equal(3, port.SyncedAfter(800));
+                Assert.All(port.Synced, line => Assert.Equal("SYNC,9,0,0,19,136", line));
             }
         }
 
         [Fact]
         public void FinishCancelOrNoTimeoutSendOnce()
         {
-            using (CapturePort port = new CapturePort())
+            using (PortWorker port = new PortWorker(true))
             {
                 HWTCCommandTask finished = new HWTCCommandTask(port.Worker, HWTCCommand.CreateCommand_SetPoint(50), TimeSpan.FromMilliseconds(100), 5);
                 HWTCCommandTask cancelled = new HWTCCommandTask(port.Worker, HWTCCommand.CreateCommand_SetPoint(51), TimeSpan.FromMilliseconds(100), 5);
@@ -113,11 +125,10 @@ namespace HWTCTests
                 cancelled.Cancel();
                 cancelled.Finish();
                 untimed.Start();
-                Thread.Sleep(500);
+                Assert.Equal(3, port.SyncedAfter(1000));
                 Assert.Equal(HWTCCommandTask.TaskState.Finished, finished.State);
                 Assert.Equal(HWTCCommandTask.TaskState.Cancelled, cancelled.State);
                 Assert.Equal(HWTCCommandTask.TaskState.Running, untimed.State);
-                Assert.Equal(30, port.Sent(30).Length);
             }
         }
     }
