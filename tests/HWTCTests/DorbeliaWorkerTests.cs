@@ -36,7 +36,10 @@ namespace HWTCTests
             Assert.Equal(1.0, last.hwtc_pressure_Value);
             Assert.InRange(last.hwtc_temperature_TappingwaterTemp, 20.0, 55.0);
             Assert.Equal(last.hwtc_flow_TappingwaterFlow / 10, last.hwtc_control_ffw_DistrictHeatingPressureDifferential, 3);
-            Assert.Equal(data.Count, File.ReadAllLines(Directory.GetFiles(dir, "*.csv").Single()).Length);
+            string[] lines = File.ReadAllLines(Directory.GetFiles(dir, "*.csv").Single());
+            Assert.Equal(data.Count, lines.Length);
+            Assert.EndsWith(string.Format(",{0},{1},{2},{3}", last.hwtc_temperature_TappingwaterTemp, last.hwtc_flow_TappingwaterFlow,
+                last.hwtc_control_ffw_DistrictHeatingPressureDifferential, last.hwtc_pressure_Value), lines.Last());
         }
     }
 }

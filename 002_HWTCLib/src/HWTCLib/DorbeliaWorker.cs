@@ -664,7 +664,7 @@ namespace HWTCLib
                 hWTCDataUpdateListeners(this, args);
             }
 
-            _FileWriter.WriteLine(DateTime.Now.ToString() + "," + data.ToString());
+            _FileWriter.WriteLine(DateTime.Now.ToString() + "," + dorbeliadata.ToString());
         }
 
         private void Parse(byte[] data, int len)
