@@ -49,6 +49,10 @@ namespace HWTCTests
                 writer.Write(" {0}%", 40);
                 Assert.Equal("valve open 40%", box.Text);
             }
+            string folder = Pty.NewDir();
+            new TextBoxStreamWriter(folder).WriteLine("into folder");
+            using (StreamReader file = new StreamReader(new FileStream(Path.Combine(folder, "hwtc_log_status.txt"), FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+                Assert.Equal("into folder", file.ReadLine());
         }
     }
 }

@@ -130,9 +130,9 @@ namespace HWTCLib
 
             if (!string.IsNullOrEmpty(_filepath))
             {
-                // Joined with a backslash; an empty path leaves the file in the current working
-                // directory.
-                file_name = _filepath + @"\" + file_name;
+                // Joined with the directory separator; an empty path leaves the file in the current
+                // working directory.
+                file_name = _filepath + Path.DirectorySeparatorChar + file_name;
             }
 
             if (_FileWriter != null)
