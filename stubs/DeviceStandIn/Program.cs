@@ -3,7 +3,8 @@
  * stdout, so socat can put it at the end of a serial pseudo-terminal:
  *   socat PTY,link=COM7,raw,echo=0 EXEC:"mono DeviceStandIn.exe text 200"
  * "text" mode writes the DAT, STAT, SAND and RIG lines that HWTCLib's Worker parses, from a small
- * simulated tap, and answers the 10-byte "SYNC" command frames: a SYNC line for each, a PARAM line
+ * simulated tap, with an LCD line that shows the setpoint and tap temperature as the display would,
+ * and answers the 10-byte "SYNC" command frames: a SYNC line for each, a PARAM line
  * for GETPARAM, SET commands change the value they name, CLEARCOUNTERS zeroes the counters, STORE
  * is accepted. "dorbelia" mode writes the binary measurement frames that DorbeliaWorker decodes,
  * each frame in two writes. The second argument is the tick in milliseconds, the third the version
@@ -75,6 +76,7 @@ namespace DeviceStandIn
                         WriteLine(String.Format(CultureInfo.InvariantCulture,
                             "RIG,{0},70,40.00,{1:0.00},10.00,55.00,30.00,4,{2:0.00},0.00,0.80,0.00,0.00,{3:0.00},{3:0.00},0.00",
                             Seconds, TapTemp, TapFlow, Pressure));
+                        WriteLine(String.Format(CultureInfo.InvariantCulture, "LCD,Set {0:0.0}C Tap {1:0.0}C", SetPoint, TapTemp));
                     }
                 }
             }
