@@ -208,9 +208,8 @@ namespace PririTra
 
         void _worker_OnUpdateHWTCParam(object sender, HWTCParamEventArgs e)
         {
-            // Assumes a parameter request was issued first; this handler dereferences the task
-            // without a null check.
-            if (_getParamTask.State == HWTCCommandTask.TaskState.Running)
+            // A reply with no request outstanding (answered twice, or unsolicited) finds no task.
+            if (_getParamTask != null && _getParamTask.State == HWTCCommandTask.TaskState.Running)
             {
                 _getParamTask.Finish();
                 _getParamTask = null;
@@ -225,12 +224,12 @@ namespace PririTra
 
             if (_state == State.WaitingForInitialParams)
             {
-                // When nothing differs, OnFinished calls Stop and resets the state to None, but
-                // the lines below still set the total and move the state to WaitingForUpload.
+                // When nothing differs, OnFinished calls Stop, which resets the state to None.
                 var commandsExist = GenerateCommands();
                 if (!commandsExist)
                 {
                     OnFinished();
+                    return;
                 }
 
                 // Each command counts twice (once when sent, once when confirmed or dropped), plus
