@@ -6,8 +6,8 @@ using System.Threading;
 namespace HWTCTests
 {
     /// <summary>
-    /// A serial pseudo-terminal made by socat: a link whose other end is the device stand-in, or a
-    /// file that receives every byte written to the port.
+    /// A serial pseudo-terminal made by socat: a link whose other end is the device stand-in, a
+    /// file that receives every byte written to the port, or a second pseudo-terminal.
     /// </summary>
     class Pty : IDisposable
     {
@@ -29,6 +29,13 @@ namespace HWTCTests
         public static Pty Capture(string link, string file)
         {
             return new Pty(link, String.Format("-u PTY,link={0},raw,echo=0 OPEN:{1},creat", link, file));
+        }
+
+        public static Pty Pair(string link, string other)
+        {
+            Pty pty = new Pty(link, String.Format("PTY,link={0},raw,echo=0 PTY,link={1},raw,echo=0", link, other));
+            WaitFor(() => File.Exists(other), 5000);
+            return pty;
         }
 
         private Pty(string link, string arguments)

@@ -41,6 +41,7 @@ namespace HWTCLib
         private SerialPort _serialDevice = null;
         private StreamWriter _FileWriter = null;
         private Timer _timer = null;
+        private readonly object _fileLock = new object();
         private string _path = "";
 
         private const byte DORBELIA_STX = (byte)'r';
@@ -64,7 +65,7 @@ namespace HWTCLib
         public delegate void HWTCDataUpdateHandler(object sender, HWTCDataEventArgs e);
         public event HWTCDataUpdateHandler OnUpdateHWTCData;
 
-		public static uint seconds = 0;
+		public uint seconds = 0;
 		public Timer secondsSimulator = null;
 
         private string _currentFilename = "";
@@ -88,8 +89,7 @@ namespace HWTCLib
             FileInit();
             SerialInit();
 
-			// Counts seconds since the worker started; the count is static, so it is shared by all
-			// instances.
+			// Counts seconds since the worker started, one count for each instance.
 			secondsSimulator = new System.Threading.Timer(new TimerCallback(secondsSimulator_Elapsed), this, 0, 1000);
 
             while (!_shouldStop)
@@ -120,6 +120,7 @@ namespace HWTCLib
             {
                 _serialDevice.Close();
             }
+            secondsSimulator.Dispose();
 
             Log(TraceLevel.Info, "worker thread: terminated gracefully.");
         }
@@ -136,9 +137,8 @@ namespace HWTCLib
         private void FileInit()
         {
             string path = "";
-            // "h" is the 12-hour hour with no AM/PM, so names from morning and evening differ only
-            // in their digits.
-            string datestr = DateTime.Now.ToString("yyyy_MM_dd_h_mm_ss");
+            // "HH" is the 24-hour hour, so names from morning and evening differ and sort in order.
+            string datestr = DateTime.Now.ToString("yyyy_MM_dd_HH_mm_ss");
 
             if (_path.Length > 0)
             {
@@ -182,7 +182,7 @@ namespace HWTCLib
 
         private void FileCallback(Object state)
 		{
-			FileInit();
+			lock (_fileLock) FileInit();
 		}
 
         public void FileFlush()
@@ -382,14 +382,16 @@ namespace HWTCLib
 
 
                 case MFS.MFS_CSUM:
-                    // A checksum mismatch is only logged; the packet is still applied and
-                    // published.
+                    // A checksum mismatch is logged and the packet is dropped.
                     if((byte)hwtc_dorbelia_pkt.csum != c)
                     {
                         Log(TraceLevel.Error, "dorbelia packet invalid csum ( expected {0}, got {1})", hwtc_dorbelia_pkt.csum, (int)c);
                     }
-                    hwtc_Grunfos_processData(hwtc_dorbelia_pkt);
-                    UpdateListeners();
+                    else
+                    {
+                        hwtc_Grunfos_processData(hwtc_dorbelia_pkt);
+                        UpdateListeners();
+                    }
                     hwtc_Grunfos_state = MFS.MFS_RESET;
                 break;
             }
@@ -412,9 +414,10 @@ namespace HWTCLib
                 var e = new HWTCDataEventArgs(hwData);
                 OnUpdateHWTCData(this, e);
             }
-            // Runs on the reader thread while FileInit can swap the writer from the timer thread;
-            // a null writer here throws, and that throw is logged by DoWork.
-            _FileWriter.WriteLine(DateTime.Now.ToString() + "," + hwData.ToString());
+            // Runs on the reader thread while FileInit can swap the writer from the timer thread,
+            // so both hold the lock; with no writer the line is not written.
+            lock (_fileLock)
+                if (_FileWriter != null) _FileWriter.WriteLine(DateTime.Now.ToString() + "," + dorbeliadata.ToString());
         }
 
         void Parse(byte[] data, int len)
@@ -448,8 +451,8 @@ namespace HWTCLib
 
         /// <summary>
         /// Builds a 7-byte broadcast request with the length in byte 1 and a sum-of-bytes checksum
-        /// last, then tries sending up to three times; it always returns 0, even when every send
-        /// fails.
+        /// last, then tries sending up to three times; it returns 0 once a send succeeds, or -1
+        /// when every send fails.
         /// </summary>
         public int Command_ReadData(byte sensor, byte samplerate)
         {
@@ -471,7 +474,7 @@ namespace HWTCLib
                 if (SendData(txbuf) == false)
                 {
                     System.Threading.Thread.Sleep(2000);
-                    SendData(txbuf);
+                    if (SendData(txbuf) == false) return -1;
                 }
             }
 
@@ -491,14 +494,14 @@ namespace HWTCLib
         }
 
         /// <summary>
-        /// The message is treated as a format string, so a message with braces and no arguments,
-        /// such as exception text, makes string.Format throw.
+        /// The message is treated as a format string only when arguments are given, so a message
+        /// with braces and no arguments, such as exception text, is kept as it is.
         /// </summary>
         void Log(TraceLevel Level, object messageObj, params object[] args)
         {
 
             string fmt = messageObj.ToString();
-            string message = string.Format(fmt, args);
+            string message = args.Length > 0 ? string.Format(fmt, args) : fmt;
 
             if (this.myLog != null)
                 this.myLog(Level, message);

@@ -3,10 +3,10 @@
  * passes each one to event subscribers and appends it to a CSV log file. DoWork runs the read loop
  * on the caller's thread until RequestStop sets the stop flag. Bytes go through Parse into a
  * byte-at-a-time state machine, which builds an 8-byte packet and scales its signed 16-bit value
- * into one of four stored readings. Each completed packet then raises OnUpdateHWTCData and writes
- * a CSV line. A one-shot timer reopens a new timestamped log file every 24 hours, and
- * Command_ReadData sends a request frame with up to three tries. Set ComPort and SetPath before
- * calling DoWork, because it opens the file and the port from them.
+ * into one of four stored readings. Each completed packet whose checksum matches then raises
+ * OnUpdateHWTCData and writes a CSV line. A one-shot timer reopens a new timestamped log file
+ * every 24 hours, and Command_ReadData sends a request frame with up to three tries. Set ComPort
+ * and SetPath before calling DoWork, because it opens the file and the port from them.
  */
 namespace HWTCLib
 {
@@ -112,10 +112,10 @@ namespace HWTCLib
         /// <param name="args">Message format args</param>
         private void Log(TraceLevel Level, object messageObj, params object[] args)
         {
-            // The message is always run through string.Format, even when no args are given, so
-            // braces in the text are read as format items.
+            // The message is run through string.Format only when args are given, so braces in a
+            // path or exception text are kept as they are.
             string message = messageObj.ToString();
-            string formattedMessage = string.Format(message, args);
+            string formattedMessage = args.Length > 0 ? string.Format(message, args) : message;
             if (this.Logging != null)
             {
                 this.Logging(Level, formattedMessage);
@@ -199,16 +199,16 @@ namespace HWTCLib
         //For mockup
         public Timer secondsSimulator;
         /// <summary>
-        /// Static, so every instance's simulator timer increments the same counter. It goes up once
-        /// per second after DoWork starts, and UpdateListeners copies it into each reading.
+        /// Each instance's simulator timer increments its own counter. It goes up once per second
+        /// after DoWork starts, and UpdateListeners copies it into each reading.
         /// </summary>
-        public static uint seconds;
+        public uint seconds;
 
         // Set path for storing log files.
         private string _path = "";
         /// <summary>
-        /// The path is joined to the file name with a backslash. If it is empty, the log file is
-        /// created in the current working directory.
+        /// The path is joined to the file name with the directory separator. If it is empty, the
+        /// log file is created in the current working directory.
         /// </summary>
         public void SetPath(string path)
         {
@@ -274,6 +274,7 @@ namespace HWTCLib
             {
                 _serialDevice.Close();
             }
+            secondsSimulator.Dispose();
 
             Log(TraceLevel.Info, "worker thread: terminated gracefully.");
         }
@@ -292,14 +293,14 @@ namespace HWTCLib
          */
         StreamWriter _FileWriter;
         /// <summary>
-        /// The name carries a year_month_day_hour_minute_second stamp taken from local time. A
-        /// StreamWriter with only a path overwrites any file with the same name. If creation fails,
-        /// the writer is left null.
+        /// The name carries a year_month_day_hour_minute_second stamp taken from local time, with
+        /// the hour from 00 to 23. A StreamWriter with only a path overwrites any file with the
+        /// same name. If creation fails, the writer is left null.
         /// </summary>
         void FileInit()
         {
             string destFileName = "";
-            string FileStamp = DateTime.Now.ToString("yyyy_MM_dd_h_mm_ss");
+            string FileStamp = DateTime.Now.ToString("yyyy_MM_dd_HH_mm_ss");
             if (_path.Length > 0)
             {
                 destFileName = _path + Path.DirectorySeparatorChar + "hwtc_log_dorbelia_" + FileStamp + ".csv";
@@ -346,14 +347,16 @@ namespace HWTCLib
         const long TIME_COMMANDTIMEOUT_IN_MILLISECONDS = 5 * 1000; //5,000 ms = 5s
         private Timer _timer;
         private Timer _CommandTimer;
+        private readonly object _fileLock = new object();
         private bool _bCommandTimerArmed = false;
 
         /// <summary>
-        /// Runs on a thread-pool thread, separate from the thread running DoWork.
+        /// Runs on a thread-pool thread, separate from the thread running DoWork, so the writer is
+        /// swapped under the lock that UpdateListeners writes under.
         /// </summary>
         private void FileCallback(Object state)
         {
-            FileInit();
+            lock (_fileLock) FileInit();
         }
 
         public void FileFlush()
@@ -632,10 +635,12 @@ namespace HWTCLib
                         {                            
                             Log(TraceLevel.Error, "dorbelia packet invalid csum ( expected {0}, got {1})", hwtc_dorbelia_pkt.csum, (int)c);
                         }
-                        // The packet is applied and listeners are updated even when the checksum
-                        // did not match. In that case the mismatch is only logged.
-                        hwtc_Prirolin_processData(hwtc_dorbelia_pkt);
-                        UpdateListeners();
+                        // A packet whose checksum did not match is dropped.
+                        else
+                        {
+                            hwtc_Prirolin_processData(hwtc_dorbelia_pkt);
+                            UpdateListeners();
+                        }
                         hwtc_Prirolin_state = MFS.MFS_RESET;
                     }
                     break;
@@ -643,9 +648,9 @@ namespace HWTCLib
         }
 
         /// <summary>
-        /// Builds the published reading from the stored values and the shared seconds counter. It
+        /// Builds the published reading from the stored values and the seconds counter. It
         /// invokes subscribers synchronously on the reading thread, then writes one CSV line that
-        /// starts with the local time.
+        /// starts with the local time, when a log file could be opened.
         /// </summary>
         private void UpdateListeners()
         {
@@ -658,13 +663,15 @@ namespace HWTCLib
 
             data.htwc_seconds = seconds;
 
-            if (hWTCDataUpdateListeners != null)
+            HWTCDataUpdateHandler listeners = hWTCDataUpdateListeners;
+            if (listeners != null)
             {
                 HWTCDataEventArgs args = new HWTCDataEventArgs(data);
-                hWTCDataUpdateListeners(this, args);
+                listeners(this, args);
             }
 
-            _FileWriter.WriteLine(DateTime.Now.ToString() + "," + dorbeliadata.ToString());
+            lock (_fileLock)
+                if (_FileWriter != null) _FileWriter.WriteLine(DateTime.Now.ToString() + "," + dorbeliadata.ToString());
         }
 
         private void Parse(byte[] data, int len)
@@ -706,15 +713,14 @@ namespace HWTCLib
             msg[msg.Length - 1] = (byte)(msg.Sum(x => x) & 0xff);
 
             // The frame is sent up to three times, waiting 1.5 s before the second try and 2 s
-            // before the third. The result of the last try is ignored, and the method returns 0 in
-            // every case.
+            // before the third. It returns 0 once a try succeeds, or -1 when all three fail.
             if (!SendData(msg))
             {
                 Thread.Sleep(1500);
                 if (!SendData(msg))
                 {
                     Thread.Sleep(2000);
-                    SendData(msg);
+                    if (!SendData(msg)) return -1;
                 }
             }
             return 0;
