@@ -244,6 +244,7 @@ namespace HWTCLib
         private HWTCSyncExtract _hwtcSyncExtractor = new HWTCSyncExtract();
 
         private StreamWriter _FileWriter = null;
+        private readonly object _fileLock = new object();
 
         private System.Threading.Timer _timer = null ;
         private string _path = "";
@@ -262,9 +263,11 @@ namespace HWTCLib
         private System.Threading.Timer _CommandTimer = null;
         /// <summary>
         /// Set by CommandTimerInit, and cleared either by a matching reply in Parse or by the timer
-        /// callback. Whichever comes first wins, so listeners get a single result.
+        /// callback. Whichever comes first wins, so listeners get a single result: both test and
+        /// clear it under _commandLock.
         /// </summary>
         private bool _bCommandTimerArmed = false;
+        private readonly object _commandLock = new object();
 
         private string _currentFilename = "";
         public string CurrentFileName
@@ -296,8 +299,8 @@ namespace HWTCLib
         {
             Log(TraceLevel.Info, "Serial Port = {0}", ComPort);
 
-            // The log file must exist before reading starts, because Parse writes data lines
-            // straight to _FileWriter.
+            // The log file is opened before reading starts, so Parse has a writer for the first
+            // data lines.
             FileInit();
             // If opening fails, the error is only logged. The first pass then finds the port
             // closed, reports ConnectionError and stops.
@@ -455,7 +458,7 @@ namespace HWTCLib
 
             // Create new file
             string filename = "";
-            string date = System.DateTime.Now.ToString("yyyy_MM_dd_h_mm_ss");
+            string date = System.DateTime.Now.ToString("yyyy_MM_dd_HH_mm_ss");
             // The path is joined with the directory separator, so it should be given without a trailing one.
             if (_path.Length > 0)
             {                                                                                      
@@ -483,8 +486,7 @@ namespace HWTCLib
             }
             catch (Exception e)
             {
-                // With no writer, later data lines throw NullReferenceException in Parse. DoWork
-                // catches that, logs it, and the line counts toward no quality bucket.
+                // With no writer, Parse raises the data events but writes no CSV lines.
                 _FileWriter = null;
                 Log(System.Diagnostics.TraceLevel.Info, "Could not create " + filename + ". (" + e.ToString() + ")");
             }
@@ -502,11 +504,12 @@ namespace HWTCLib
         }
 
         /// <summary>
-        /// Runs on a thread-pool thread, concurrently with the reading thread.
+        /// Runs on a thread-pool thread, concurrently with the reading thread, so the writer is
+        /// swapped under the lock that Parse writes under.
         /// </summary>
         private void FileCallback(object state)
         {
-            FileInit();
+            lock (_fileLock) FileInit();
         }
 
         /// <summary>
@@ -597,7 +600,8 @@ namespace HWTCLib
                     }
                 }
                 //in case of failure?
-                _FileWriter.WriteLine(System.DateTime.Now.ToString() + "," + temp);
+                lock (_fileLock)
+                    if (_FileWriter != null) _FileWriter.WriteLine(System.DateTime.Now.ToString() + "," + temp);
                 return result;
             }
             else if (_hwtcStatExtractor.Filter(message))
@@ -624,6 +628,7 @@ namespace HWTCLib
                     result = ParseResult.Success;
                     // A parameter reply answers a pending get-param request. The timer is stopped
                     // so it does not also raise an empty event.
+                    lock (_commandLock)
                     if (_bCommandTimerArmed)
                     {
                         if (_CommandTimer != null) _CommandTimer.Change(-1, -1);
@@ -647,6 +652,7 @@ namespace HWTCLib
                 {
                     result = ParseResult.Success;
                     // Sandbox replies also count as an answer to the pending request.
+                    lock (_commandLock)
                     if (_bCommandTimerArmed)
                     {
                         if (_CommandTimer != null) _CommandTimer.Change(-1, -1);
@@ -700,8 +706,8 @@ namespace HWTCLib
             }
             else
             {
-                // Log runs the text through string.Format. A raw line containing braces can throw,
-                // so it falls back to the console.
+                // Log passes a text without arguments on as it is; should logging throw, the line
+                // falls back to the console.
                 try
                 {
                     Log(TraceLevel.Info, message);
@@ -805,8 +811,8 @@ namespace HWTCLib
             data[7] = (byte)(((setpointAsInt & 0x0000ff00) >> 8));
             data[8] = (byte)(((setpointAsInt & 0x000000ff)));
 
-            // Up to 3 attempts, with a 1.5 s wait and then a 2 s wait. The final result is dropped
-            // and the method always returns 0, so callers cannot tell whether the frame was sent.
+            // Up to 3 attempts, with a 1.5 s wait and then a 2 s wait. The method returns 0 once
+            // the frame was sent, or -1 when all three attempts failed.
             if (!SendData(data))
             {
                 Thread.Sleep(1500);
@@ -815,7 +821,7 @@ namespace HWTCLib
                 {
                     Thread.Sleep(2000);
 
-                    SendData(data);
+                    if (!SendData(data)) return -1;
                 }
             }
 
@@ -841,7 +847,7 @@ namespace HWTCLib
                 {
                     Thread.Sleep(2000);
 
-                    SendData(data);
+                    if (!SendData(data)) return -1;
                 }
             }
             return 0;
@@ -871,7 +877,7 @@ namespace HWTCLib
                 {
                     Thread.Sleep(2000);
 
-                    SendData(data);
+                    if (!SendData(data)) return -1;
                 }
             }
             return 0;
@@ -906,7 +912,7 @@ namespace HWTCLib
                 {
                     Thread.Sleep(2000);
 
-                    SendData(data);
+                    if (!SendData(data)) return -1;
                 }
             }
             return 0;
@@ -934,7 +940,7 @@ namespace HWTCLib
                 {
                     Thread.Sleep(2000);
 
-                    SendData(data);
+                    if (!SendData(data)) return -1;
                 }
             }
             return 0;
@@ -962,7 +968,7 @@ namespace HWTCLib
                 {
                     Thread.Sleep(2000);
 
-                    SendData(data);
+                    if (!SendData(data)) return -1;
                 }
             }
             return 0;
@@ -994,7 +1000,7 @@ namespace HWTCLib
                 {
                     Thread.Sleep(2000);
 
-                    SendData(data);
+                    if (!SendData(data)) return -1;
                 }
             }
             return 0;
@@ -1038,7 +1044,7 @@ namespace HWTCLib
 				{
 					Thread.Sleep(2000);
 
-					SendData(data);
+					if (!SendData(data)) return -1;
 				}
 			}
 			return 0;
@@ -1067,7 +1073,7 @@ namespace HWTCLib
                 {
                     Thread.Sleep(2000);
 
-                    SendData(data);
+                    if (!SendData(data)) return -1;
                 }
             }
             return 0;
@@ -1095,7 +1101,7 @@ namespace HWTCLib
                 {
                     Thread.Sleep(2000);
 
-                    SendData(data);
+                    if (!SendData(data)) return -1;
                 }
             }
             return 0;
@@ -1129,7 +1135,7 @@ namespace HWTCLib
                 {
                     Thread.Sleep(2000);
 
-                    SendData(data);
+                    if (!SendData(data)) return -1;
                 }
             }
             return 0;
@@ -1190,7 +1196,7 @@ namespace HWTCLib
                 {
                     Thread.Sleep(2000);
 
-                    SendData(data);
+                    if (!SendData(data)) return -1;
                 }
             }
             return 0;
@@ -1227,6 +1233,7 @@ namespace HWTCLib
         /// </summary>
         private void CommandTimerCallback(object state)
         {
+            lock (_commandLock)
             if (_bCommandTimerArmed)
             {
                 if (HWTCParamUpdate != null)
@@ -1297,6 +1304,12 @@ namespace HWTCLib
                             _timer = null;
                         }
 
+                        if (_CommandTimer != null)
+                        {
+                            _CommandTimer.Dispose();
+                            _CommandTimer = null;
+                        }
+
                         if (_FileWriter != null)
                         {
                             _FileWriter.Dispose();
@@ -1338,7 +1351,7 @@ namespace HWTCLib
         {
             string msg = messageObj.ToString();
 
-            string sMsg = string.Format(msg, args);
+            string sMsg = args.Length > 0 ? string.Format(msg, args) : msg;
             if (Logging != null)
                 Logging(Level, sMsg);
             else

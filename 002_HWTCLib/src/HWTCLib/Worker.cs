@@ -142,8 +142,10 @@ namespace HWTCLib
         private HWTCLCDExtract _hwtcLCDExtractor = new HWTCLCDExtract();
         /// <summary>
         /// FileInit replaces this on each daily rollover. It is null when the last creation failed.
+        /// The rollover and Parse's writes hold _fileLock.
         /// </summary>
         private StreamWriter _FileWriter;
+        private readonly object _fileLock = new object();
         /// <summary>
         /// Both timers are one-shot and are re-armed with Change instead of being created again.
         /// _timer drives the daily rollover and _CommandTimer the reply timeout.
@@ -158,9 +160,10 @@ namespace HWTCLib
         /// <summary>
         /// True from CommandTimerInit until a parameter or sandbox reply arrives or the timeout
         /// fires. Whichever comes first clears it, so one arming raises the timeout event at most
-        /// once.
+        /// once; both test and clear it under _commandLock.
         /// </summary>
         private bool _bCommandTimerArmed = false;
+        private readonly object _commandLock = new object();
 
         /// <summary>
         /// Takes effect for the next file FileInit creates, so it must be called before DoWork for
@@ -245,7 +248,7 @@ namespace HWTCLib
             // The name comes from the local time. For example, with path C:\logs the file is
             // C:\logs\hwtc_log_ followed by year_month_day_hour_minute_second and .csv. With no
             // path, the bare name is used in the current directory.
-            string now = DateTime.Now.ToString("yyyy_MM_dd_h_mm_ss");
+            string now = DateTime.Now.ToString("yyyy_MM_dd_HH_mm_ss");
             if (_path.Length > 0)
             {
                 filename = @_path + @"\hwtc_log_" + now + ".csv";
@@ -310,7 +313,7 @@ namespace HWTCLib
         private void FileCallback(object state)
         {
 
-            FileInit();
+            lock (_fileLock) FileInit();
         }
 
         
@@ -408,7 +411,8 @@ namespace HWTCLib
                     }
                 }
                 // store received value in file
-                _FileWriter.WriteLine(DateTime.Now.ToString() + "," + newMessage);
+                lock (_fileLock)
+                    if (_FileWriter != null) _FileWriter.WriteLine(DateTime.Now.ToString() + "," + newMessage);
             }
             else 
             {
@@ -446,6 +450,7 @@ namespace HWTCLib
                         if (_hwtcParamExtractor.Extract(message, HWTCParam))
                         {
                             // clear timer because param answer ok
+                            lock (_commandLock)
                             if (_bCommandTimerArmed)
                             {
                                 if (_CommandTimer != null)
@@ -482,6 +487,7 @@ namespace HWTCLib
                             if (_hwtcSandExtractor.Extract(message, HWTCSand))
                             {
                                 // clear timer because param answer ok
+                                lock (_commandLock)
                                 if (_bCommandTimerArmed)
                                 {
                                     // A sandbox reply also counts as an answer and clears the same
@@ -535,8 +541,7 @@ namespace HWTCLib
                                 else
                                 {
                                     // Lines that no filter accepts are logged. If logging itself
-                                    // throws, for example when String.Format meets braces in the
-                                    // text, the line goes to the console.
+                                    // throws, the line goes to the console.
                                     try
                                     {
                                         Log(TraceLevel.Info, message);
@@ -614,13 +619,13 @@ namespace HWTCLib
             if (!SendData(data))
             {
                 // Makes up to three attempts in total, waiting 1.5 s and then 2 s between them,
-                // all on the calling thread. The result of the last attempt is ignored, and 0 is
-                // returned whatever happened.
+                // all on the calling thread. 0 is returned once a frame was sent, -1 when all
+                // three attempts failed.
                 Thread.Sleep(1500);
                 if (!SendData(data))
                 {
                     Thread.Sleep(2000);
-                    SendData(data);
+                    if (!SendData(data)) return -1;
                 }
             }
             return 0;
@@ -656,7 +661,7 @@ namespace HWTCLib
                 if (!SendData(data))
                 {
                     Thread.Sleep(2000);
-                    SendData(data);
+                    if (!SendData(data)) return -1;
                 }
             }
             return 0;
@@ -696,7 +701,7 @@ namespace HWTCLib
                 if (!SendData(data))
                 {
                     Thread.Sleep(2000);
-                    SendData(data);
+                    if (!SendData(data)) return -1;
                 }
             }
             return 0;
@@ -731,7 +736,7 @@ namespace HWTCLib
                 if (!SendData(data))
                 {
                     Thread.Sleep(2000);
-                    SendData(data);
+                    if (!SendData(data)) return -1;
                 }
             }
             return 0;
@@ -755,7 +760,7 @@ namespace HWTCLib
                 if (!SendData(data))
                 {
                     Thread.Sleep(2000);
-                    SendData(data);
+                    if (!SendData(data)) return -1;
                 }
             }
             return 0;
@@ -781,7 +786,7 @@ namespace HWTCLib
                 if (!SendData(data))
                 {
                     Thread.Sleep(2000);
-                    SendData(data);
+                    if (!SendData(data)) return -1;
                 }
             }
             return 0;
@@ -806,7 +811,7 @@ namespace HWTCLib
                 if (!SendData(data))
                 {
                     Thread.Sleep(2000);
-                    SendData(data);
+                    if (!SendData(data)) return -1;
                 }
             }
             return 0;
@@ -842,7 +847,7 @@ namespace HWTCLib
                 if (!SendData(data))
                 {
                     Thread.Sleep(2000);
-                    SendData(data);
+                    if (!SendData(data)) return -1;
                 }
             }
             return 0;
@@ -866,7 +871,7 @@ namespace HWTCLib
                 if (!SendData(data))
                 {
                     Thread.Sleep(2000);
-                    SendData(data);
+                    if (!SendData(data)) return -1;
                 }
             }
             return 0;
@@ -902,7 +907,7 @@ namespace HWTCLib
                 if (!SendData(data))
                 {
                     Thread.Sleep(2000);
-                    SendData(data);
+                    if (!SendData(data)) return -1;
                 }
             }
             return 0;
@@ -942,7 +947,7 @@ namespace HWTCLib
                 if (!SendData(data))
                 {
                     Thread.Sleep(2000);
-                    SendData(data);
+                    if (!SendData(data)) return -1;
                 }
             }
             return 0;
@@ -1028,7 +1033,7 @@ namespace HWTCLib
                 if (!SendData(data))
                 {
                     Thread.Sleep(2000);
-                    SendData(data);
+                    if (!SendData(data)) return -1;
                 }
             }
             return 0;
@@ -1059,6 +1064,7 @@ namespace HWTCLib
             // Runs on a thread-pool thread. If no reply has cleared the flag, subscribers get
             // OnUpdateHWTCParam with hwtc_param null, so a null record marks a timeout rather than
             // data.
+            lock (_commandLock)
             if ( _bCommandTimerArmed )
             {
                 if (OnUpdateHWTCParam != null)
@@ -1111,7 +1117,7 @@ namespace HWTCLib
         }
 
         /// <summary>
-        /// With disposing true, the daily timer, the log writer and the port are released and their
+        /// With disposing true, both timers, the log writer and the port are released and their
         /// fields set to null. When called from the finalizer with false, no managed object is
         /// touched. IsDisposed is set in finally, so even a throw during release leaves the object
         /// marked disposed.
@@ -1128,6 +1134,12 @@ namespace HWTCLib
                         {
                             _timer.Dispose();
                             _timer = null;
+                        }
+
+                        if (_CommandTimer != null)
+                        {
+                            _CommandTimer.Dispose();
+                            _CommandTimer = null;
                         }
 
                         if (_FileWriter != null)
@@ -1177,11 +1189,10 @@ namespace HWTCLib
 		/// <param name="args"></param>
 		private void Log(TraceLevel Level, object messageObj, params object[] args)
 		{
-			// The text always goes through String.Format, even when no args are given. Literal
-			// braces in it must therefore be doubled as {{ and }}, or Format throws
-			// FormatException.
+			// The text goes through String.Format only when args are given, so literal braces in a
+			// text without args, such as a path or exception text, are kept as they are.
 			string message = messageObj.ToString(); // Hack because format doesn't cope.
-			string lmessage = String.Format(message, args);
+			string lmessage = args.Length > 0 ? String.Format(message, args) : message;
             if (Logging != null)
             {
                 Logging(Level, lmessage);
