@@ -38,7 +38,7 @@ namespace HWTCTests
             Assert.Contains("COM8 : ", detect.GetError());
 
             Assert.False(Detect(detect, "FT0001="));
-            Assert.DoesNotContain("COM", detect.GetError());
+            Assert.StartsWith("The USB service cable has been found, but windows has not assigned a COM port yet.", detect.GetError());
         }
 
         [Fact]

@@ -38,6 +38,9 @@ namespace HWTCTests
             Assert.Equal(48.5, data.hwtc_temperature_TappingwaterTemp);
             Assert.Equal(55.0, data.hwtc_control_SetPoint);
             Assert.Equal(5.0, data.hwtc_temperature_OutdoorTemp);
+            HWTCData missing = new HWTCData();
+            Assert.True(extract.Extract(line.Replace(",0.00,0.00,0.00,0.00,0,0,", ",0.00,*,*,*,0,0,"), missing));
+            Assert.Equal(5.0, missing.hwtc_temperature_OutdoorTemp);
             Assert.False(extract.Extract("DAT,43,4,six", new HWTCData()));
             Assert.False(extract.Filter("STAT,1"));
         }

@@ -98,6 +98,7 @@ namespace HWTCLib
                     {
                         _error = "Failed to retreive COM port (error " + ftStatus + ")";
                         Log(TraceLevel.Info, _error);
+                        myFtdiDevice.Close();
                         return false;
                     }
 
@@ -124,6 +125,7 @@ namespace HWTCLib
                     {
                         _error = "Failed to set Baud rate (error " + ftStatus + ")";
                         Log(TraceLevel.Info, _error);
+                        myFtdiDevice.Close();
                         return false;
                     }
 
@@ -133,6 +135,7 @@ namespace HWTCLib
                     {
                         _error = "Failed to set data characteristics (error " + ftStatus + ")";
                         Log(TraceLevel.Info, _error);
+                        myFtdiDevice.Close();
                         return false;
                     }
 
@@ -144,15 +147,16 @@ namespace HWTCLib
                         comPortDeviceCount++;
                     }
                 }
-                // With zero or with several cables, the error text becomes the listing of ports
-                // for manual selection.
+                // With several cables, the error text becomes the listing of ports for manual
+                // selection; with none, it keeps the no-COM-port text set above.
                 if (comPortDeviceCount == 1)
                 {
                     _error = String.Empty;
                 }
                 else
                 {
-                    _error = devicesList.ToString();
+                    if (comPortDeviceCount > 1)
+                        _error = devicesList.ToString();
                     return false;
                 }
             }
@@ -193,9 +197,9 @@ namespace HWTCLib
         {
             string messageStr = messageObj.ToString();
 
-            // The message is used as a format string, so braces in logged text make string.Format
-            // throw.
-            string msgToPrint = string.Format(messageStr, args);
+            // The message is used as a format string only when args are given, so braces in logged
+            // text without args are kept as they are.
+            string msgToPrint = args.Length > 0 ? string.Format(messageStr, args) : messageStr;
             if (Logging != null)
                 Logging(Level, msgToPrint);
             else

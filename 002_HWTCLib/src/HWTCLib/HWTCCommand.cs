@@ -124,9 +124,10 @@ namespace HWTCLib
         /// <param name="value">The value.</param>
         public void SetDouble(double value)
         {
-            // Scales to hundredths before packing, so 55.25 is sent as 5525. The cast truncates
-            // toward zero after rounding; values beyond about ±21.4 million overflow the int.
-            var c = (int)(Math.Round(value, 2) * 100);
+            // Scales to hundredths before packing, so 55.25 is sent as 5525. The product is rounded
+            // again before the cast, since 4.35 * 100 is 434.99999...; values beyond about ±21.4
+            // million overflow the int.
+            var c = (int)Math.Round(Math.Round(value, 2) * 100);
             _data = new byte[4]{
                                 (byte)((c & 0xFF000000)>>24),
                                 (byte)((c & 0x00FF0000)>>16),

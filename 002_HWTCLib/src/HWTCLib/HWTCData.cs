@@ -194,15 +194,17 @@ namespace HWTCLib
                             data.hwtc_flow_sensor2 = (double)Convert.ToDouble(value, provider);
                             break;
                         case 20:
-                            // A "*" placeholder fails to parse, so Extract returns false with
-                            // earlier fields already set.
-                            data.hwtc_dorbelias_temperature = (double)Convert.ToDouble(value, provider);
+                            // A "*" placeholder marks a missing sensor value, which stays 0.
+                            if (value != "*")
+                                data.hwtc_dorbelias_temperature = (double)Convert.ToDouble(value, provider);
                             break;
                         case 21:
-                            data.hwtc_dorbelias_pressure = (double)Convert.ToDouble(value, provider);
+                            if (value != "*")
+                                data.hwtc_dorbelias_pressure = (double)Convert.ToDouble(value, provider);
                             break;
                         case 22:
-                            data.hwtc_dorbelias_flow = (double)Convert.ToDouble(value, provider);
+                            if (value != "*")
+                                data.hwtc_dorbelias_flow = (double)Convert.ToDouble(value, provider);
                             break;
                         case 23:
                             data.hwtc_valve24V_out = (UInt32)Convert.ToInt32(value);

@@ -159,6 +159,7 @@ namespace HWTCLib
 		    }
 			catch (Exception ex)
 			{
+				if (_File != null) _File.Dispose();
 				_File = null;
 				Log(TraceLevel.Error, "Could not open " + FileName + ". (" + ex.ToString() + ")");
 				Result = false;
@@ -258,6 +259,7 @@ namespace HWTCLib
 		}
 			catch(Exception ex)
 			{
+				if (_File != null) _File.Dispose();
 				_File = null;
 				Log(TraceLevel.Error, "Could not open " + FileName + ". (" + ex.ToString() + ")");
 			}
@@ -398,13 +400,13 @@ namespace HWTCLib
 		}
 
         /// <summary>
-        /// messageObj is used as a composite format string. Any braces in it are treated as format
-        /// items.
+        /// messageObj is used as a composite format string when args are given; without args it is
+        /// logged as it is, braces included.
         /// </summary>
         private void Log(TraceLevel Level, Object messageObj, params Object[] args)
         {
            String formatStr = messageObj.ToString(); 
-           String messageStr = string.Format(formatStr, args);
+           String messageStr = args.Length > 0 ? string.Format(formatStr, args) : formatStr;
 
             if (null != Logging)
                 Logging(Level, messageStr);

@@ -175,8 +175,9 @@ namespace HWTCLib
             }
             catch (Exception ex)
             {
-                // Any exception from opening or reading ends the import with false; clearing the
-                // reference leaves Dispose nothing to close.
+                // Any exception from opening or reading ends the import with false; the reader is
+                // closed here, and clearing the reference leaves Dispose nothing to close.
+                if (_File != null) _File.Dispose();
                 _File = null;
 
                 Log(TraceLevel.Error, "Could not open " + FileName + ". (" + ex.ToString() + ")");
@@ -274,6 +275,7 @@ namespace HWTCLib
             }
             catch (Exception e)
             {
+                if (_File != null) _File.Dispose();
                 _File = null;
 
                 Log(TraceLevel.Error, "Could not open " + FileName + ". (" + e.ToString() + ")");
@@ -420,9 +422,10 @@ namespace HWTCLib
         // log a generic event
         private void Log(TraceLevel Level, object messageObj, params object[] args)
         {
-            // messageObj is used as a composite format string filled from args.
+            // messageObj is used as a composite format string filled from args, when args are
+            // given; otherwise it is logged as it is.
             string message = messageObj.ToString();
-            string LOG_MSG = string.Format(message, args);
+            string LOG_MSG = args.Length > 0 ? string.Format(message, args) : message;
 
             // Falls back to Trace output when nothing is subscribed to Logging.
             if (Logging != null)

@@ -30,7 +30,8 @@ namespace HWTCLib
             // Both forwards capture the handlers subscribed at this moment, so handlers added
             // later to Logging or OnProgressBarUpdate are not reached by this import.
             _WorkingSet.Logging += Logging;
-            _WorkingSet.OnProgressBarUpdate += new HWTCWorkingSet.ProgressBarUpdateHandler(OnProgressBarUpdate);
+            if (OnProgressBarUpdate != null)
+                _WorkingSet.OnProgressBarUpdate += new HWTCWorkingSet.ProgressBarUpdateHandler(OnProgressBarUpdate);
 
             // Import runs synchronously, so the finished event is raised on the thread that called
             // DoWork.

@@ -124,6 +124,16 @@ namespace HWTCLib
             get { return System.Text.Encoding.UTF8; }
         }
 
+        /// <summary>
+        /// Closing or disposing the writer closes the file, writing out the text still buffered.
+        /// </summary>
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing && _FileWriter != null)
+                _FileWriter.Close();
+            base.Dispose(disposing);
+        }
+
         private void FileInit()
         {
             string file_name = "hwtc_log_status.txt";
