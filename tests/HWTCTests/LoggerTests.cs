@@ -1,4 +1,5 @@
 using LoggerLib;
+using System;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
@@ -29,6 +30,21 @@ namespace HWTCTests
             string text = Read(file);
             Assert.Matches(@"^\(E\) .*\.\d\d\d: pump stuck\r\n\(I\) .*: tap started\r\n", text);
             Assert.DoesNotContain("raw frame", text);
+
+            logger.LogToFile = false;
+            Trace.WriteLine("while switched off");
+            logger.LogToFile = true;
+            logger.Log(TraceLevel.Info, "switched on");
+            Assert.DoesNotContain("while switched off", Read(file));
+        }
+
+        [Fact]
+        public void BareFileNameAndUnthrownExceptionAreLogged()
+        {
+            Directory.SetCurrentDirectory(_dir);
+            Logger logger = new Logger("bare.txt", 0, 1000000, "HWTCTests", (int)TraceLevel.Info, true, false, false, (int)TraceLevel.Error);
+            logger.Log(TraceLevel.Error, new InvalidOperationException("valve jammed"));
+            Assert.Contains("Exception message : System.InvalidOperationException: valve jammed", Read(Path.Combine(_dir, "bare.txt")));
         }
 
         [Fact]
@@ -41,6 +57,12 @@ namespace HWTCTests
             Assert.Contains("line 4", Read(Path.Combine(_dir, "cyclic_1.txt")));
             Assert.Contains("line 3", Read(Path.Combine(_dir, "cyclic_2.txt")));
             Assert.False(File.Exists(Path.Combine(_dir, "cyclic_3.txt")));
+
+            string dated = Path.Combine(_dir, "status_2026.txt");
+            logger = new Logger(dated, 2, 100, "HWTCTests", (int)TraceLevel.Info, true, false, false, 0);
+            for (int i = 1; i <= 2; i++)
+                logger.Log(TraceLevel.Info, "dated " + i + new string('.', 100));
+            Assert.Contains("dated 2", Read(Path.Combine(_dir, "status_2026_1.txt")));
         }
 
         [Fact]

@@ -52,9 +52,9 @@ namespace LoggerLib
                 {
 
                     string logPath = Path.GetDirectoryName(LOGFILE);
-                    // Path.GetDirectoryName returns an empty string for a bare file name, and
-                    // CreateDirectory throws on that; the catch then turns file logging off.
-                    Directory.CreateDirectory(logPath);
+                    // Path.GetDirectoryName returns an empty string for a bare file name, which
+                    // needs no directory created.
+                    if (logPath.Length > 0) Directory.CreateDirectory(logPath);
                     m_TextTracer = new MyTextWriterTraceListener(LOGFILE, m_numCyclicFiles, m_maxFileSize);
                     // The listener is added to the process-wide Trace.Listeners, so everything
                     // written through Trace reaches this file, not just this logger's lines.
@@ -103,7 +103,7 @@ namespace LoggerLib
                     {
 
                         string logPath = Path.GetDirectoryName(LOGFILE);
-                        Directory.CreateDirectory(logPath);
+                        if (logPath.Length > 0) Directory.CreateDirectory(logPath);
                         m_TextTracer = new MyTextWriterTraceListener(LOGFILE, m_numCyclicFiles, m_maxFileSize);
                         System.Diagnostics.Trace.Listeners.Add(m_TextTracer);
                         m_TextTracer.LogToFile = m_LogToFileSwitch;
@@ -170,15 +170,15 @@ namespace LoggerLib
                 System.Diagnostics.Trace.Write(levelIndicator);
                 try
                 {
-                    // A failing socket stops the sends to every socket after it in the list for
-                    // this message, and the exception is swallowed.
+                    // A failing socket's exception is swallowed, and the sockets after it in the
+                    // list still get this message.
                     if (_telnetSockets.Count > 0)
                     {
                         var encoder = Encoding.ASCII;
                         var bytes = encoder.GetBytes(levelIndicator);
                         foreach (Socket tscoket in _telnetSockets)
                         {
-                            tscoket.Send(bytes);
+                            try { tscoket.Send(bytes); } catch (Exception) { }
                         }
                     }
                 }
@@ -209,7 +209,7 @@ namespace LoggerLib
             string message = "Exception message : " + ex.ToString();
             if (m_TraceStackLevelSwitch >= (int)Level)
             {
-                message = message + "\nexception stack : " + ex.StackTrace.ToString();
+                message = message + "\nexception stack : " + ex.StackTrace;
             }
             Log(Level, message);
         }
@@ -220,7 +220,7 @@ namespace LoggerLib
             string fullMessage = "message : " + message + "\nException message : " + ex.ToString();
             if (m_TraceStackLevelSwitch >= (int)Level)
             {
-                fullMessage = fullMessage + "\nexception stack : " + ex.StackTrace.ToString();
+                fullMessage = fullMessage + "\nexception stack : " + ex.StackTrace;
             }
             Log(Level, fullMessage);
         }

@@ -69,6 +69,15 @@ namespace LoggerLib
         }
 
         /// <summary>
+        /// Trace.WriteLine goes through Write, so it is also dropped while the switch is off and
+        /// counts toward the size limit.
+        /// </summary>
+        public override void WriteLine(string message)
+        {
+            Write(message + Environment.NewLine);
+        }
+
+        /// <summary>
         /// Moves strFile to the next numbered name, after first moving that name's own file further
         /// up, recursively, so no file is overwritten. With a limit of 3, log.txt becomes
         /// log_1.txt, log_1.txt becomes log_2.txt, log_2.txt becomes log_3.txt, and log_3.txt is
@@ -98,9 +107,10 @@ namespace LoggerLib
             // do we have a file-number?
             string strBase;
             // A trailing underscore followed by digits is read as the copy number; anything else,
-            // such as log_a, counts as number 0 and keeps the whole base name.
+            // such as log_a, and the live file itself, such as log_2024, counts as number 0 and
+            // keeps the whole base name.
             int nUnderline = strBaseName.LastIndexOf('_');
-            if (nUnderline == -1 || !uint.TryParse(strBaseName.Substring(nUnderline + 1), out n))
+            if (strFile == m_strFile || nUnderline == -1 || !uint.TryParse(strBaseName.Substring(nUnderline + 1), out n))
             {
                 n = 0;
                 strBase = strBaseName;
@@ -196,7 +206,7 @@ namespace LoggerLib
                     try
                     {
                         string dir = Path.GetDirectoryName(LOGFILE);
-                        DirectoryInfo di = Directory.CreateDirectory(dir);
+                        if (dir.Length > 0) Directory.CreateDirectory(dir);
                         m_TextTracer = new MyTextWriterTraceListener(
                             LOGFILE, m_numCyclicFiles, m_maxFileSize);
 
@@ -244,7 +254,7 @@ namespace LoggerLib
                 try
                 {
                     string dir = Path.GetDirectoryName(LOGFILE);
-                    DirectoryInfo di = Directory.CreateDirectory(dir);
+                    if (dir.Length > 0) Directory.CreateDirectory(dir);
                     m_TextTracer = new MyTextWriterTraceListener(
                         LOGFILE, m_numCyclicFiles, m_maxFileSize);
 
@@ -311,8 +321,8 @@ namespace LoggerLib
             // send out text to tracer
             Trace.Write(outmsg);
 
-            // One try covers the whole loop, so when a socket's Send throws, the sockets after it
-            // also miss this line; the error is not reported.
+            // Each socket's Send has its own try, so a client that went away does not keep the
+            // sockets after it from this line; the error is not reported.
             try
             {
                 // send out text to telnet clients
@@ -323,7 +333,7 @@ namespace LoggerLib
 
                     foreach (Socket s in _telnetSockets)
                     {            
-                        s.Send(b);
+                        try { s.Send(b); } catch (Exception) { }
                     }
                 }
             }
@@ -362,7 +372,7 @@ namespace LoggerLib
             str = "Exception message : " + ex.ToString();
             if (m_TraceStackLevelSwitch >= (int)Level)
             {
-                str += "\nexception stack : " + ex.StackTrace.ToString();
+                str += "\nexception stack : " + ex.StackTrace;
             }
             Log(Level, str);
         }
@@ -374,7 +384,7 @@ namespace LoggerLib
             str = "message : " + message + "\nException message : " + ex.ToString();
             if (m_TraceStackLevelSwitch >= (int)Level)
             {
-                str += "\nexception stack : " + ex.StackTrace.ToString();
+                str += "\nexception stack : " + ex.StackTrace;
             }
             Log(Level, str);
         }

@@ -61,6 +61,14 @@ namespace LoggerLib
         }
 
         /// <summary>
+        /// Goes through Write, so the switch and the size limit hold for Trace.WriteLine too.
+        /// </summary>
+        public override void WriteLine(string message)
+        {
+            Write(message + Environment.NewLine);
+        }
+
+        /// <summary>
         /// Renames "name.ext" to "name_1.ext", first moving "name_1.ext" on to "name_2.ext" and so
         /// on; the copy whose index would go past the cyclic count is deleted instead.
         /// </summary>
@@ -93,8 +101,8 @@ namespace LoggerLib
             string strRoot;
             int nIndexPos = strDest.LastIndexOf('_');
             // A trailing "_<number>" marks an already shifted file; any other suffix after an
-            // underscore counts as part of the root name.
-            if (nIndexPos == -1 || !UInt32.TryParse(strDest.Substring(nIndexPos + 1), out nIndex)) // no index
+            // underscore, and the live file's own name, counts as part of the root name.
+            if (strFile == m_strFile || nIndexPos == -1 || !UInt32.TryParse(strDest.Substring(nIndexPos + 1), out nIndex)) // no index
             {
                 nIndex = 0;
                 strRoot = strDest;
