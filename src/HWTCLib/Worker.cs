@@ -1,347 +1,538 @@
-/*
- * Runs a blocking read loop on a serial port that turns each received line into typed events and a
- * CSV log, and builds fixed ten-byte command frames to send setpoints and settings back. DoWork
- * opens the log file and then the port, and reads lines until RequestStop is called. Parse hands
- * each line to a chain of extractors, and the first one whose filter accepts it decides which
- * event is raised. A one-shot timer replaces the log file a day after each file is opened. A
- * second one-shot timer, armed by CommandCallback_getParam, raises a parameter event carrying no
- * data if neither a parameter reply nor a sandbox reply arrives within five seconds. Every command
- * method uses the same frame layout and a send of up to three attempts with pauses between them.
- */
 using System;
-using System.IO;
+using System.Collections.Generic;
+using System.Linq;
 using System.IO.Ports;
-using HWTCLib;
+using System.IO;
+
+using System.Diagnostics;
 using LoggerLib;
 using System.Threading;
-using System.Diagnostics;
 
 namespace HWTCLib
 {
     /// <summary>
-    /// Owns the serial port, the log writer and both timers. Set ComPort and call SetPath before
-    /// DoWork, because DoWork blocks its caller until RequestStop is called from another thread.
+    /// Owns the serial link to the controller. It reads lines on the thread that runs DoWork,
+    /// writes data lines to a CSV file that is replaced every 24 hours, raises parsed events and
+    /// sends 10-byte command frames.
     /// </summary>
     public class Worker : IDisposable
     {
-        #region constants
+		/// <summary>
+		/// Command type codes go in byte 4 of every frame. The values must match what the
+		/// controller expects. 16 is not used here.
+		/// </summary>
+		public const int COMMAND_SETPOINT = 9;
+		public const int COMMAND_LEGIONELLA = 10;
+		public const int COMMAND_PRESSURE = 11;
+		public const int COMMAND_WARMUPBOOST = 12;
+		public const int COMMAND_STORE = 13;
+		public const int COMMAND_GETPARAM = 14;
+		public const int COMMAND_CLEARCOUNTERS = 15;
+		public const int COMMAND_SANBOXRESTART = 17;
+		public const int COMMAND_SANDBOXSETPARAM0 = 18;
+		public const int COMMAND_SANDBOXSETPARAM1 = 19;
+		public const int COMMAND_SANDBOXSETPARAM2 = 20;
+		public const int COMMAND_DHRETURNLIMIT = 21;
+		public const int COMMAND_HESUPPLY = 22;
+		public const int COMMAND_SETPUMPTIMEOUT = 23;
+		public const int COMMAND_SETHEPROTECTIONMODE = 24;
+		public const int COMMAND_SETSANBOXPARAM3 = 25;
+		public const int COMMAND_SETSANBOXPARAM4 = 26;
+		public const int COMMAND_SETSANBOXPARAM5 = 27;
+		public const int COMMAND_SETSANBOXPARAM6 = 28;
+		public const int COMMAND_SETSANBOXPARAM7 = 29;
+		public const int COMMAND_SETSANBOXPARAM8 = 30;
+		public const int COMMAND_SETOUTSIDETEMP = 31;
+		public const int COMMAND_SETDHWEXCHANGERECOHEAT_TIME = 32;
+		public const int COMMAND_SETDHWEXCHANGERECOHEAT_TEMPERATURE = 33;
+		public const int COMMAND_SETDHWEXCHANGERANTILEGIONELLA = 34;
+		public const int COMMAND_SETHEATERCURVE_K = 35;
+		public const int COMMAND_SETHEATERCURVE_OFFSET = 36;
+		public const int COMMAND_SETINDOORTEMP = 37;
+		public const int COMMAND_SETCENTRALHEATINGCONTROL = 38;
+		public const int COMMAND_SETPREPAYSHUTOFF = 39;
+		public const int COMMAND_SETPUMPPROTECTION = 40;
 
         /// <summary>
-        /// This is the period used for File creation.
+        /// Raised on the reading thread, so handlers run on that thread and block further reads
+        /// until they return.
         /// </summary>
-        private const long TIME_INTERVAL_IN_MILLISECONDS = 86400000;
-        /// <summary>
-        /// Five seconds is how long CommandTimerInit waits for a parameter or sandbox reply before
-        /// CommandTimerCallback reports a timeout.
-        /// </summary>
-        private const long TIME_COMMANDTIMEOUT_IN_MILLISECONDS = 5000;
-        /// <summary>
-        /// Each code is written into byte 4 of a command frame, right after the four header bytes,
-        /// and tells the controller which value the next four bytes carry.
-        /// </summary>
-        public const int COMMAND_SETPOINT                   = 9;
-        public const int COMMAND_LEGIONELLA                 = 10;
-        public const int COMMAND_PRESSURE                   = 11;
-        public const int COMMAND_WARMUPBOOST                = 12;
-        public const int COMMAND_STORE                      = 13;
-        public const int COMMAND_GETPARAM                   = 14;
-        public const int COMMAND_CLEARCOUNTERS              = 15;
-        public const int COMMAND_SANBOXRESTART              = 17;
-        /// <summary>
-        /// Codes 18 to 20 and 25 to 30 are the nine sandbox parameter slots.
-        /// Command_SandboxSetParam reaches them by index 0 to 8 through its own table, not through
-        /// these constants.
-        /// </summary>
-        public const int COMMAND_SANDBOXSETPARAM0           = 18;
-        public const int COMMAND_SANDBOXSETPARAM1           = 19;
-        public const int COMMAND_SANDBOXSETPARAM2           = 20;
-        public const int COMMAND_DHRETURNLIMIT              = 21;
-        public const int COMMAND_HESUPPLY                   = 22;
-        public const int COMMAND_SETPUMPTIMEOUT             = 23;
-        public const int COMMAND_SETHEPROTECTIONMODE        = 24;
-        public const int COMMAND_SETSANBOXPARAM3            = 25;
-        public const int COMMAND_SETSANBOXPARAM4            = 26;
-        public const int COMMAND_SETSANBOXPARAM5            = 27;
-        public const int COMMAND_SETSANBOXPARAM6            = 28;
-        public const int COMMAND_SETSANBOXPARAM7            = 29;
-        public const int COMMAND_SETSANBOXPARAM8            = 30;
-        public const int COMMAND_SETOUTSIDETEMP             = 31;
+        public delegate void HWTCDataUpdateHandler (object sender, HWTCDataEventArgs e );
+        private HWTCDataUpdateHandler HWTCDataUpdate;
 
         /// <summary>
-        /// These three go through the generic helpers: the eco-heat time as a plain integer, the
-        /// eco-heat temperature scaled by 100, and the anti-legionella flag as a single byte.
+        /// The add and remove accessors swap the delegate with a compare-exchange loop, so
+        /// subscribing from another thread while events fire never loses a handler. If another
+        /// thread changes the field between the read and the exchange, the loop retries with the
+        /// newer value.
         /// </summary>
-        public const int COMMAND_SETDHWEXCHANGERECOHEAT_TIME          =  32;
-        public const int COMMAND_SETDHWEXCHANGERECOHEAT_TEMPERATURE   =  33;
-        public const int COMMAND_SETDHWEXCHANGERANTILEGIONELLA        =  34;
-        #endregion
-
-        #region Event Handler(s) and property
-
-        /// <summary>
-        /// Each handler receives the worker as sender and an args object wrapping a record. Parse
-        /// builds a new record for every telegram, so one record is not reused for the next line.
-        /// </summary>
-        public delegate void HWTCDataUpdateHandler(object sender, HWTCDataEventArgs e);
-        public delegate void HWTCStatUpdateHandler(object sender, HWTCStatEventArgs e);
-        public delegate void HWTCParamUpdateHandler(object sender, HWTCParamEventArgs e);
-        public delegate void HWTCSandUpdateHandler(object sender, HWTCSandEventArgs e);
-        /// <summary>
-        /// This is a plain delegate field, not an event. Parse passes it the extracted display
-        /// text, and when it is null the raw display telegram is logged instead.
-        /// </summary>
-        public Action<string> HWTCLCDHandler;
-
-        // HWTCData OnUpdateHWTCData
-        public event HWTCDataUpdateHandler OnUpdateHWTCData;
-
-        // HWTCStat OnUpdateHWTCStat
-        public event HWTCStatUpdateHandler OnUpdateHWTCStat;
-
-        // HWTCParam OnUpdateHWTCParam
-        public event HWTCParamUpdateHandler OnUpdateHWTCParam;
-
-        // HWTCSand OnUpdateHWTCSand
-        public event HWTCSandUpdateHandler OnUpdateHWTCSand;
-
-        /// <summary>
-        /// Full name of the log file opened most recently. If creating a new file fails, it keeps
-        /// the previous name, because it is set only after the writer opens.
-        /// </summary>
-        public string CurrentFileName
+        public event HWTCDataUpdateHandler OnUpdateHWTCData
         {
-            get { return _currentFilename; }
-            private set { _currentFilename = value; }
+            add
+            {
+                // Snapshot taken before the loop; each failed exchange hands back the current
+                // value for the next try.
+                HWTCDataUpdateHandler handler = HWTCDataUpdate;
+                HWTCDataUpdateHandler incoming;
+                do
+                {
+                    incoming = handler;
+                    HWTCDataUpdateHandler comparand = (HWTCDataUpdateHandler)System.Delegate.Combine(incoming, value);
+                    handler = System.Threading.Interlocked.CompareExchange(ref HWTCDataUpdate, comparand, incoming);
+                } while ((object)handler != (object)incoming);
+            }
+            remove
+            {
+                HWTCDataUpdateHandler handler = HWTCDataUpdate;
+                HWTCDataUpdateHandler incoming;
+                do
+                {
+                    incoming = handler;
+                    HWTCDataUpdateHandler comparand = (HWTCDataUpdateHandler)System.Delegate.Remove(incoming, value);
+                    handler = System.Threading.Interlocked.CompareExchange(ref HWTCDataUpdate, comparand, incoming);
+                } while ((object)handler != (object)incoming);
+            }
+
+            
         }
 
-        #endregion
+        public delegate void HWTCStatUpdateHandler (object sender, HWTCStatEventArgs e );
+        private HWTCStatUpdateHandler HWTCStatUpdate;
+
+        public event HWTCStatUpdateHandler OnUpdateHWTCStat
+        {
+            add
+            {
+                HWTCStatUpdateHandler handler = HWTCStatUpdate;
+                HWTCStatUpdateHandler incoming;
+                do
+                {
+                    incoming = handler;
+                    HWTCStatUpdateHandler comparand = (HWTCStatUpdateHandler)System.Delegate.Combine(incoming, value);
+                    handler = System.Threading.Interlocked.CompareExchange(ref HWTCStatUpdate, comparand, incoming);
+                } while ((object)handler != (object)incoming);
+            }
+            remove
+            {
+                HWTCStatUpdateHandler handler = HWTCStatUpdate;
+                HWTCStatUpdateHandler incoming;
+                do
+                {
+                    incoming = handler;
+                    HWTCStatUpdateHandler comparand = (HWTCStatUpdateHandler)System.Delegate.Remove(incoming, value);
+                    handler = System.Threading.Interlocked.CompareExchange(ref HWTCStatUpdate, comparand, incoming);
+                } while ((object)handler != (object)incoming);
+            }
+        }
+
+        public delegate void HWTCParamUpdateHandler (object sender, HWTCParamEventArgs e );
+
+        private HWTCParamUpdateHandler HWTCParamUpdate;
+
+        public event HWTCParamUpdateHandler OnUpdateHWTCParam
+        {
+            add
+            {
+                HWTCParamUpdateHandler handler = HWTCParamUpdate;
+                HWTCParamUpdateHandler incoming;
+                do
+                {
+                    incoming = handler;
+                    HWTCParamUpdateHandler comparand = (HWTCParamUpdateHandler)System.Delegate.Combine(incoming, value);
+                    handler = System.Threading.Interlocked.CompareExchange(ref HWTCParamUpdate, comparand, incoming);
+                } while ((object)handler != (object)incoming);
+            }
+            remove
+            {
+                HWTCParamUpdateHandler handler = HWTCParamUpdate;
+                HWTCParamUpdateHandler incoming;
+                do
+                {
+                    incoming = handler;
+                    HWTCParamUpdateHandler comparand = (HWTCParamUpdateHandler)System.Delegate.Remove(incoming, value);
+                    handler = System.Threading.Interlocked.CompareExchange(ref HWTCParamUpdate, comparand, incoming);
+                } while ((object)handler != (object)incoming);
+            }
+
+        }
+
+        public delegate void HWTCSandUpdateHandler (object sender, HWTCSandEventArgs e );
+
+        private HWTCSandUpdateHandler HWTCSandUpdate;
+
+
+        public event HWTCSandUpdateHandler OnUpdateHWTCSand
+        {
+            add
+            {
+                HWTCSandUpdateHandler handler = HWTCSandUpdate;
+                HWTCSandUpdateHandler incoming;
+                do
+                {
+                    incoming = handler;
+                    HWTCSandUpdateHandler comparand = (HWTCSandUpdateHandler)System.Delegate.Combine(incoming, value);
+                    handler = System.Threading.Interlocked.CompareExchange(ref HWTCSandUpdate, comparand, incoming);
+                } while ((object)handler != (object)incoming);
+
+            }
+            remove
+            {
+                HWTCSandUpdateHandler handler = HWTCSandUpdate;
+                HWTCSandUpdateHandler incoming;
+                do
+                {
+                    incoming = handler;
+                    HWTCSandUpdateHandler comparand = (HWTCSandUpdateHandler)System.Delegate.Remove(incoming, value);
+                    handler = System.Threading.Interlocked.CompareExchange(ref HWTCSandUpdate, comparand, incoming);
+                } while ((object)handler != (object)incoming);
+            }
+
+        }
+
+        public delegate void HWTCRigUpdateHandler (object sender, HWTCRigEventArgs e );
+
+        private HWTCRigUpdateHandler HWTCRigUpdate;
+
+
+        public event HWTCRigUpdateHandler OnUpdateHWTCRig
+        {
+            add
+            {
+                HWTCRigUpdateHandler handler = HWTCRigUpdate;
+                HWTCRigUpdateHandler incoming;
+                do
+                {
+                    incoming = handler;
+                    HWTCRigUpdateHandler comparand = (HWTCRigUpdateHandler)System.Delegate.Combine(incoming, value);
+                    handler = System.Threading.Interlocked.CompareExchange(ref HWTCRigUpdate, comparand, incoming);
+                } while ((object)handler != (object)incoming);
+            }
+            remove
+            {
+                HWTCRigUpdateHandler handler = HWTCRigUpdate;
+                HWTCRigUpdateHandler incoming;
+                do
+                {
+                    incoming = handler;
+                    HWTCRigUpdateHandler comparand = (HWTCRigUpdateHandler)System.Delegate.Remove(incoming, value);
+                    handler = System.Threading.Interlocked.CompareExchange(ref HWTCRigUpdate, comparand, incoming);
+                } while ((object)handler != (object)incoming);
+            }
+
+        }
 
         /// <summary>
-        /// SerialInit reads this inside DoWork, so it must be set before DoWork starts. Changing it
-        /// later does not affect the port already opened.
+        /// Raised from the reading thread at most once per 10 read attempts, and also on port
+        /// errors.
         /// </summary>
+        public event ConnectionQualityEventHandler OnConnectionqualityChanged;
+
+        /// <summary>
+        /// Receives the extracted display text. When it is null, display lines are only logged.
+        /// </summary>
+        public System.Action<string> HWTCLCDHandler = null;
+
         public string ComPort = "";
 
-        /// <summary>
-        /// Volatile so that the loop in DoWork sees a RequestStop made on another thread.
-        /// </summary>
-        private volatile bool _shouldStop;
-        /// <summary>
-        /// Created by SerialInit inside DoWork. The command methods write through it, so they can
-        /// only succeed once DoWork has opened the port.
-        /// </summary>
-        private SerialPort _serialDevice;
-        /// <summary>
-        /// Each extractor offers Filter, which decides whether a line is its telegram type, and
-        /// Extract, which fills the given record and reports success.
-        /// </summary>
+        private System.IO.Ports.SerialPort _serialDevice = null;
         private HWTCDataExtract _hwtcDataExtractor = new HWTCDataExtract();
         private HWTCStatExtract _hwtcStatExtractor = new HWTCStatExtract();
         private HWTCParamExtract _hwtcParamExtractor = new HWTCParamExtract();
         private HWTCSandExtract _hwtcSandExtractor = new HWTCSandExtract();
         private HWTCLCDExtract _hwtcLCDExtractor = new HWTCLCDExtract();
-        /// <summary>
-        /// FileInit replaces this on each daily rollover. It is null when the last creation failed.
-        /// The rollover and Parse's writes hold _fileLock.
-        /// </summary>
-        private StreamWriter _FileWriter;
+        private HWTCRigExtract _hwtcRigExtractor = new HWTCRigExtract();
+        private HWTCSyncExtract _hwtcSyncExtractor = new HWTCSyncExtract();
+
+        private StreamWriter _FileWriter = null;
         private readonly object _fileLock = new object();
-        /// <summary>
-        /// Both timers are one-shot and are re-armed with Change instead of being created again.
-        /// _timer drives the daily rollover and _CommandTimer the reply timeout.
-        /// </summary>
-        private Timer _timer;
-        private Timer _CommandTimer;
-        /// <summary>
-        /// An empty path puts the log file in the current working directory.
-        /// </summary>
+
+        private System.Threading.Timer _timer = null ;
         private string _path = "";
-        private string _currentFilename = "";
+
         /// <summary>
-        /// True from CommandTimerInit until a parameter or sandbox reply arrives or the timeout
-        /// fires. Whichever comes first clears it, so one arming raises the timeout event at most
-        /// once; both test and clear it under _commandLock.
+        /// 24 hours, 24 * 60 * 60 * 1000 ms. A new log file starts that long after the previous
+        /// one, not at midnight.
+        /// </summary>
+        private const long TIME_INTERVAL_IN_MILLISECONDS = 86400000;
+
+        /// <summary>
+        /// If no parameter or sandbox reply arrives within 5 s of CommandCallback_getParam,
+        /// listeners get an empty parameter event instead.
+        /// </summary>
+        private const long TIME_COMMANDTIMEOUT_IN_MILLISECONDS = 5000;
+        private System.Threading.Timer _CommandTimer = null;
+        /// <summary>
+        /// Set by CommandTimerInit, and cleared either by a matching reply in Parse or by the timer
+        /// callback. Whichever comes first wins, so listeners get a single result: both test and
+        /// clear it under _commandLock.
         /// </summary>
         private bool _bCommandTimerArmed = false;
         private readonly object _commandLock = new object();
 
-        /// <summary>
-        /// Takes effect for the next file FileInit creates, so it must be called before DoWork for
-        /// the first file to use it.
-        /// </summary>
-        public void SetPath(string path)
+        private string _currentFilename = "";
+        public string CurrentFileName
         {
-            _path = path;
+            get
+            {
+                return _currentFilename;
+            }
+            private set
+            {
+                _currentFilename = value;
+            }
         }
 
-        /// <summary>
-        /// This method periodically reads from the serial port
-        /// and sends out an event whenever new data is received.
-        /// </summary>
+        public void SetPath(string path)
+		{
+			_path = path;
+		}
+
+		/// <summary>
+		/// Thread Procedure
+		/// </summary>
+		/// <remarks>
+		/// This is the procedure that does the 'work' of the thread.
+		/// The function will run until it finishes or our 'StopRequested' 
+		/// property is set.
+		/// </remarks>
         public void DoWork()
         {
-            // The log file is opened before the port, so a writer already exists when the first
-            // data telegram is read.
-            Log(TraceLevel.Info,"Serial Port = {0}", ComPort);
-            //  create a new file  
-            FileInit();           
+            Log(TraceLevel.Info, "Serial Port = {0}", ComPort);
 
-            // Open the desired serial port, using the default settings.
+            // The log file is opened before reading starts, so Parse has a writer for the first
+            // data lines.
+            FileInit();
+            // If opening fails, the error is only logged. The first pass then finds the port
+            // closed, reports ConnectionError and stops.
             SerialInit();
-            // While the port is open, each pass blocks in ReadLine for at most the one-second
-            // ReadTimeout, so a stop request is noticed within about a second.
+
+            // Per-window counters. They are cleared together after every 10 attempts.
+            int noData = 0; //2013-07-09: added
+            int corruptData = 0;
+            int wrongData = 0;
+            int validData = 0;
+            int totalData = 0;
+
             while (!_shouldStop)
             {
-                if (_serialDevice.IsOpen)
-                {
-                    // ReadLine returns one line without its CR LF ending. A TimeoutException only
-                    // means no complete line arrived in time, and the loop simply goes round
-                    // again.
+                if (_serialDevice.IsOpen) {
                     try
                     {
-                        // read data
+                        // Returns only when a full "\r\n"-terminated line arrives. Otherwise it
+                        // throws TimeoutException after ReadTimeout.
                         string message = _serialDevice.ReadLine();
-                        Parse(message);  
+
+                        noData = 0; //2013-07-09: added
+
+                        // Parse HWTC data
+                        switch (Parse(message))
+                        {
+                            //Since CorruptMessage seems to be cased by the sudden spikes, I'll count them to generate WARNING and ERRORS
+                            case ParseResult.CorruptMessage:
+                                corruptData++;
+                                break;
+
+                            //Since Unknown behavior seems to be cased by the sudden spikes, I'll count them to generate WARNING and ERRORS
+                            case ParseResult.UnknownMessage:
+                                wrongData++;
+                                break;
+
+                            case ParseResult.Success:
+                                validData++;
+                                break;
+                            default:
+                                break;
+                        }
                     }
-                    catch (TimeoutException)
+                    catch (System.TimeoutException)
                     {
-                        // Nothing to do here
+                        //no data coming from HWTC. may be the serial port is connected to somewhere else
+                        if (_serialDevice.BytesToRead > 500)
+                        {
+                            //something is writing to the port, but not HWTC; clear the buffer
+                            wrongData++;
+                            _serialDevice.ReadExisting();
+                        }
+                        else
+                        {
+                            //nothing is writing to the port
+                            noData++;
+                        }
                     }
-                    catch (System.Exception e)
+                    catch (IOException e)
                     {
-                        // Any other failure, whether from the port, from Parse or from an event
-                        // handler, is logged and the loop carries on. One bad telegram or one
-                        // throwing subscriber therefore does not end the reading.
+                        Log(TraceLevel.Info, e.ToString());
+                        // An IOException ends the worker. Quality is reported as ConnectionError
+                        // first so listeners learn why reading stopped.
+                        if (OnConnectionqualityChanged != null) OnConnectionqualityChanged(this, new ConnectionQualityEventArgs(ConnectionQualityEventArgs.Quality.ConnectionError));
+                        RequestStop();
+                    }
+                    catch (Exception e)
+                    {
                         Log(TraceLevel.Info, e.ToString());
                     }
-                }
-            }
 
-            // Only the port is closed here. The log writer and the timers stay alive until
+                    // Every attempt counts toward the window, whether it succeeded, timed out or
+                    // threw.
+                    totalData++;
+                    if (totalData >= 10) //10 seconds
+                    {
+                        // Checks run in priority order and only the first match raises an event.
+                        // Example: 10 timeouts give NoData even though they also meet the Bad
+                        // test. 6 good lines and 4 unknown lines match nothing, so no event is
+                        // raised and listeners keep the last quality.
+                        if (noData >= 10) //10 seconds
+                        {
+                            if (OnConnectionqualityChanged != null) OnConnectionqualityChanged(this, new ConnectionQualityEventArgs(ConnectionQualityEventArgs.Quality.NoData));
+                        }
+                        else if (corruptData >= 5 || noData >= 5)
+                        {
+                            if (OnConnectionqualityChanged != null) OnConnectionqualityChanged(this, new ConnectionQualityEventArgs(ConnectionQualityEventArgs.Quality.Bad));
+                        }
+                        else if (wrongData >= 8)
+                        {
+                            if (OnConnectionqualityChanged != null) OnConnectionqualityChanged(this, new ConnectionQualityEventArgs(ConnectionQualityEventArgs.Quality.WrongDevice));
+                        }
+                        else if (validData >= 7)
+                        {
+                            if (OnConnectionqualityChanged != null) OnConnectionqualityChanged(this, new ConnectionQualityEventArgs(ConnectionQualityEventArgs.Quality.Good));
+                        }
+
+                        //reset
+                        totalData = 0;
+                        noData = 0;
+                        corruptData = 0;
+                        wrongData = 0;
+                        validData = 0;
+                    }
+
+
+                } //end if (_serialDevice.IsOpen)
+                else  // if not open
+                {
+                    // The port closed underneath the loop, for example a USB adapter was removed,
+                    // or it never opened.
+                    if (OnConnectionqualityChanged != null) OnConnectionqualityChanged(this, new ConnectionQualityEventArgs(ConnectionQualityEventArgs.Quality.ConnectionError));
+                    RequestStop();
+                } //else
+            } 
+
+           
+
+            // Closes the port on exit. The file writer and the timers are released only in
             // Dispose.
-            if (_serialDevice.IsOpen)
-            {
-                _serialDevice.Close();
-            }
-            Log(TraceLevel.Info, "worker thread: terminated gracefully.");
+            if (_serialDevice.IsOpen) _serialDevice.Close();
+
+            Log(System.Diagnostics.TraceLevel.Info, "worker thread: terminated gracefully.");
         }
 
         /// <summary>
-        /// This method should be called when worker thread should be stoped.
+        /// Summary of one line for the quality counters. CorruptMessage means a known prefix was
+        /// recognised but extraction failed.
         /// </summary>
+        private enum ParseResult {
+            Success = 0,
+            CorruptMessage = 1,
+            UnknownMessage = 2,
+        }
+
+        /// <summary>
+        /// RequestStop
+        /// </summary>
+        /// <remarks>
+        /// Use this method to tell the thread to exit.  This is a 'safe' flag in the object
+        /// that the thread will inspect and return gracefully.
+        /// </remarks>
         public void RequestStop()
         {
-            // This only sets the flag. DoWork finishes its current read, closes the port and
-            // returns.
+            // Read by the loop through a volatile field. The loop notices it only after the
+            // current ReadLine returns, which can take up to 1 s.
             _shouldStop = true;
         }
 
-        #region File handling routines        
-        
         /// <summary>
-        /// This method initializes the filehandling. Creates a new file
-        /// and sets the timer to create the next one after one day.
+        /// Opens a new timestamped CSV file and re-arms the one-shot 24-hour timer. It is called at
+        /// start and again from the timer thread.
         /// </summary>
-        private void FileInit()
-        {
+        private void FileInit() {
+
+            // Create new file
             string filename = "";
-            // The name comes from the local time. For example, with path C:\logs the file is
-            // C:\logs\hwtc_log_ followed by year_month_day_hour_minute_second and .csv. With no
-            // path, the bare name is used in the current directory.
-            string now = DateTime.Now.ToString("yyyy_MM_dd_HH_mm_ss");
+            string date = System.DateTime.Now.ToString("yyyy_MM_dd_HH_mm_ss");
+            // The path is joined with the directory separator, so it should be given without a trailing one.
             if (_path.Length > 0)
-            {
-                filename = @_path + @"\hwtc_log_" + now + ".csv";
+            {                                                                                      
+                filename = _path + Path.DirectorySeparatorChar + "hwtc_log_" + date + ".csv";  //Wrote File path
             }
             else
             {
-                filename = "hwtc_log_" + now + ".csv";
+                filename = "hwtc_log_" + date + ".csv";
             }
-            
-            // ensure we discard the previous file
+
+            // close file
             if (_FileWriter != null)
             {
-                // The old writer is closed first, so its buffered lines reach disk before the
-                // field points at the new file.
+                // The previous file is closed before the new one opens, so buffered lines are
+                // written to the old file.
                 _FileWriter.Close();
             }
 
-            // create a new file            
             try
             {
-                // Open our log file
                 _FileWriter = new StreamWriter(filename);
-                // Set only after the writer opened successfully.
                 CurrentFileName = filename;
-                Log(TraceLevel.Info, "File : " + filename + " created. ");
-        
+                Log(System.Diagnostics.TraceLevel.Info, "File : " + filename + " created. ");
+
             }
             catch (Exception e)
             {
-                // can not continue without a file.  
+                // With no writer, Parse raises the data events but writes no CSV lines.
                 _FileWriter = null;
-                // On failure the writer stays null. The rollover timer below is still armed, so
-                // the next day tries again.
-                Log(TraceLevel.Info,"Could not create " + filename + ". (" + e.ToString() + ")");
+                Log(System.Diagnostics.TraceLevel.Info, "Could not create " + filename + ". (" + e.ToString() + ")");
             }
 
-            // (re)start timer on worker thread
-              if (_timer == null)
-              {
-                  // Fires once after 86400000 ms, which is 24 hours. FileCallback then calls
-                  // FileInit again, and that call takes the Change branch, so each file lasts one
-                  // day counted from its own creation, not from midnight.
-                  _timer = new Timer(
-                              new TimerCallback(FileCallback),
-                              null,
-                              TIME_INTERVAL_IN_MILLISECONDS,
-                              -1);  //this disables the periodic timer
-              }
-              else
-              {
-                  _timer.Change(
-                              TIME_INTERVAL_IN_MILLISECONDS,
-                              -1);
-              }
-                      
+            if (_timer == null)
+            {
+                // Period -1 makes it one-shot. Each FileInit re-arms it, giving one file per 24
+                // hours.
+                _timer = new System.Threading.Timer(FileCallback, null, TIME_INTERVAL_IN_MILLISECONDS, -1);
+            }
+            else
+            {
+                _timer.Change(TIME_INTERVAL_IN_MILLISECONDS, -1);
+            }
         }
 
         /// <summary>
-        /// System.Threading.Timer runs this on a thread-pool thread, not on the thread running
-        /// DoWork.
+        /// Runs on a thread-pool thread, concurrently with the reading thread, so the writer is
+        /// swapped under the lock that Parse writes under.
         /// </summary>
         private void FileCallback(object state)
         {
-
             lock (_fileLock) FileInit();
         }
 
-        
         /// <summary>
-        /// Parse only writes lines and never flushes, so lines reach the file when the buffer
-        /// fills, when this is called or when the writer is closed. Any failure here, including
-        /// having no writer open, is logged as an error and not thrown.
+        /// Lets the host force buffered CSV lines to disk between rollovers.
         /// </summary>
         public void FileFlush()
         {
-            /* sync all output buffers */
             try
             {
                 _FileWriter.Flush();
             }
             catch (Exception)
             {
-                //log could not flush file
                 Log(TraceLevel.Error, "Could flush {0}", CurrentFileName);
             }
         }
 
-        #endregion
-
-        #region Serial communication routines
-
+        /// <summary>
+        /// 115200 baud, 8N1 and no handshake must match the controller's settings.
+        /// </summary>
         private void SerialInit()
         {
+            
             try
             {
                 _serialDevice = new SerialPort();
@@ -351,18 +542,16 @@ namespace HWTCLib
                 _serialDevice.Parity = Parity.None;
                 _serialDevice.StopBits = StopBits.One;
                 _serialDevice.Handshake = Handshake.None;
-                // NewLine decides where ReadLine splits the incoming stream into telegrams. With
-                // CR LF, a line ending in a bare LF is not returned until a CR LF follows.
+                // ReadLine splits on this, so the controller's lines must end with CR LF.
                 _serialDevice.NewLine = "\r\n";
-                // The one-second read timeout is what lets DoWork check _shouldStop regularly
-                // instead of blocking forever on a quiet line.
+                // This sets the pace of the quality window in DoWork. Changing it changes the "10
+                // seconds" in that loop.
                 _serialDevice.ReadTimeout = 1000;
                 _serialDevice.WriteTimeout = 1000;
                 _serialDevice.Open();
             }
             catch (IOException)
             {
-                // Open failures are only logged. DoWork then finds IsOpen false and reads nothing.
                 Log(TraceLevel.Error, "Could not open serial device.");
             }
             catch (UnauthorizedAccessException)
@@ -372,335 +561,322 @@ namespace HWTCLib
             catch (Exception)
             {
                 Log(TraceLevel.Error, "Unexpected error opening Serial device.");
-            }       
+            }
+
+
         }
-        
-        #endregion
-        
-        #region data gathering process
 
         /// <summary>
-        /// This method is used to create HWTCData-Object 
-        /// that contains the values that whe have just fetched from
-        /// serial port.
+        /// Classifies one line and raises the matching event. The sync check runs on its own. Of
+        /// the other prefixes only the first matching one is handled, in the order data, status,
+        /// parameter, sandbox, rig, display.
         /// </summary>
-        /// <param name="message"></param>
-        private void Parse(string message)
+        private ParseResult Parse(string message)
         {
-            // perform a Worker data analysis            
-            HWTCData HWTCData = new HWTCData();
- 
-            //  nothing is changed  
-            string newMessage = message;
+            // Default when a filter matches but extraction fails.
+            ParseResult result = ParseResult.CorruptMessage;
 
-            // is it Telegram Type Worker Data
+            //2013-07-10 added HWTCSyncExtract() for testing purpose
+            if (_hwtcSyncExtractor.Filter(message))
+            {
+                HWTCSync sync = new HWTCSync();
+                if (_hwtcSyncExtractor.Extract(message, sync))
+                {
+                    result = ParseResult.Success;
+                }
+            }
             if (_hwtcDataExtractor.Filter(message))
             {
-                // extracts the value and events to the ui            
-                if (_hwtcDataExtractor.Extract(message, HWTCData))
+                HWTCData data = new HWTCData();
+                // The raw line is kept so it can be written to the CSV file.
+                string temp = message;
+                if (_hwtcDataExtractor.Extract(message, data))
                 {
-                    // The event is raised only when Extract succeeds. The line is written to the
-                    // CSV below for every telegram the data filter accepts, even when Extract
-                    // fails, as the local timestamp, a comma and the unchanged text.
-                    if (OnUpdateHWTCData != null)
+                    result = ParseResult.Success;
+                    if (HWTCDataUpdate != null)
                     {
-                        // Create Worker data event
-                        HWTCDataEventArgs args = new HWTCDataEventArgs(HWTCData); 
-                        // invoke event for process and econometer data  
-                        OnUpdateHWTCData(this, args);
+                        HWTCDataEventArgs e = new HWTCDataEventArgs(data);
+                        HWTCDataUpdate(this, e);
                     }
                 }
-                // store received value in file
+                //in case of failure?
                 lock (_fileLock)
-                    if (_FileWriter != null) _FileWriter.WriteLine(DateTime.Now.ToString() + "," + newMessage);
+                    if (_FileWriter != null) _FileWriter.WriteLine(System.DateTime.Now.ToString() + "," + temp);
+                return result;
             }
-            else 
+            else if (_hwtcStatExtractor.Filter(message))
             {
-                // perform a Worker Status extraction 
-                HWTCStat HWTCStat = new HWTCStat();
-                // Filters are tried in a fixed order: data, status, parameter, sandbox, display.
-                // The first match wins, so a line accepted by an earlier filter never reaches a
-                // later one. Status telegrams raise their event but are neither written to the CSV
-                // nor logged.
-                if (_hwtcStatExtractor.Filter(message))
+                HWTCStat stat = new HWTCStat();
+                if (_hwtcStatExtractor.Extract(message, stat))
                 {
-                    // extracts the value and events to the ui            
-                    if (_hwtcStatExtractor.Extract(message, HWTCStat))
+                    result = ParseResult.Success;
+                    if (HWTCStatUpdate != null)
                     {
-                        if (OnUpdateHWTCStat != null)
-                        {
-                            // Create Worker State event
-                            HWTCStatEventArgs args = new HWTCStatEventArgs(HWTCStat);
-                            // invoke event for process and econometer data  
-                            OnUpdateHWTCStat(this, args);
-                           
-                        }
+                        HWTCStatEventArgs e = new HWTCStatEventArgs(stat);
+                        HWTCStatUpdate(this, e);
+
                     }
                 }
-                else {
-                    // perform a Worker Param extraction 
-                    HWTCParam HWTCParam = new HWTCParam();
-                    // A parameter reply that passes Extract answers a pending
-                    // CommandCallback_getParam. The timeout is stopped and disarmed before
-                    // subscribers see the data. A reply that fails extraction leaves the timer
-                    // running, so the timeout can still fire.
-                    if (_hwtcParamExtractor.Filter(message))
+                //in case of failure?
+                return result;
+            }
+            else if (_hwtcParamExtractor.Filter(message))
+            {
+                HWTCParam param = new HWTCParam();
+                if (_hwtcParamExtractor.Extract(message, param))
+                {
+                    result = ParseResult.Success;
+                    // A parameter reply answers a pending get-param request. The timer is stopped
+                    // so it does not also raise an empty event.
+                    lock (_commandLock)
+                    if (_bCommandTimerArmed)
                     {
-                        // extracts the value and events to the ui            
-                        if (_hwtcParamExtractor.Extract(message, HWTCParam))
-                        {
-                            // clear timer because param answer ok
-                            lock (_commandLock)
-                            if (_bCommandTimerArmed)
-                            {
-                                if (_CommandTimer != null)
-                                {
-                                    // Passing Timeout.Infinite for both arguments stops the timer
-                                    // without disposing it, so CommandTimerInit can re-arm it
-                                    // later with Change.
-                                    _CommandTimer.Change(
-                                                Timeout.Infinite,
-                                                Timeout.Infinite);
-                                }
-                                _bCommandTimerArmed = false;
-                            }
+                        if (_CommandTimer != null) _CommandTimer.Change(-1, -1);
+                        _bCommandTimerArmed = false;
+                    }
+                    if (HWTCParamUpdate != null)
+                    {
+                        HWTCParamEventArgs e = new HWTCParamEventArgs(param);
+                        HWTCParamUpdate(this, e);
 
-                            if (OnUpdateHWTCParam != null)
-                            {
-                                // Create Worker Param event
-                                HWTCParamEventArgs args = new HWTCParamEventArgs(HWTCParam);
-                                // invoke event for parameter data  
-                                OnUpdateHWTCParam(this, args);
+                    }
+                    Log(TraceLevel.Info, message);
+                }
+                //in case of failure?
+                return result;
+            }
+            else if (_hwtcSandExtractor.Filter(message))
+            {
+                HWTCSand sand = new HWTCSand();
+                if (_hwtcSandExtractor.Extract(message, sand))
+                {
+                    result = ParseResult.Success;
+                    // Sandbox replies also count as an answer to the pending request.
+                    lock (_commandLock)
+                    if (_bCommandTimerArmed)
+                    {
+                        if (_CommandTimer != null) _CommandTimer.Change(-1, -1);
+                        _bCommandTimerArmed = false;
+                    }
+                    if (HWTCSandUpdate != null)
+                    {
+                        HWTCSandEventArgs e = new HWTCSandEventArgs(sand);
+                        HWTCSandUpdate(this, e);
 
-                            }
-                            // Successful parameter replies are also written raw to the log.
-                            Log(TraceLevel.Info, message);
-                        }
+                    }
+                    Log(TraceLevel.Info, message);
+                }
+                //in case of failure?
+                return result;
+            }
+            else if (_hwtcRigExtractor.Filter(message))
+            {
+                HWTCRig rig = new HWTCRig();
+                if (_hwtcRigExtractor.Extract(message, rig))
+                {
+                    result = ParseResult.Success;
+                    if (HWTCRigUpdate != null)
+                    {
+                        HWTCRigEventArgs e = new HWTCRigEventArgs(rig);
+                        HWTCRigUpdate(this, e);
+
+                    }
+                    Log(TraceLevel.Info, message);
+                }
+               // in case of failure?
+                return result;
+            }
+            else if (_hwtcLCDExtractor.Filter(message))
+            {
+                string lcd = null;
+                if (_hwtcLCDExtractor.Extract(message, out lcd))
+                {
+                    result = ParseResult.Success;
+                    if (HWTCLCDHandler != null)
+                    {
+                        HWTCLCDHandler(lcd);
                     }
                     else
                     {
-                        // perform a Worker Sandbox extraction 
-                        HWTCSand HWTCSand = new HWTCSand();
-                        if (_hwtcSandExtractor.Filter(message))
-                        {
-                            // extracts the value and events to the ui            
-                            if (_hwtcSandExtractor.Extract(message, HWTCSand))
-                            {
-                                // clear timer because param answer ok
-                                lock (_commandLock)
-                                if (_bCommandTimerArmed)
-                                {
-                                    // A sandbox reply also counts as an answer and clears the same
-                                    // timeout that parameter replies clear.
-                                    if (_CommandTimer != null)
-                                    {
-                                        _CommandTimer.Change(
-                                                    Timeout.Infinite,
-                                                    Timeout.Infinite);
-                                    }
-                                    _bCommandTimerArmed = false;
-                                }
-
-                                if (OnUpdateHWTCSand != null)
-                                {
-                                    // Create Worker Sandbox event
-                                    HWTCSandEventArgs args = new HWTCSandEventArgs(HWTCSand);
-                                    // invoke event for sandbox data  
-                                    OnUpdateHWTCSand(this, args);
-
-                                }
-                                Log(TraceLevel.Info, message);
-                            }
-                        }
-                        else
-                        {
-                            // This catch covers the display extractor, the handler and the logging
-                            // inside. If any of them throws, the raw line is written to the
-                            // console instead.
-                            try
-                            {
-                                string LCDStr = null;
-                                if (_hwtcLCDExtractor.Filter(message))
-                                {
-                                    // Extract returns the display text through the out string.
-                                    // When it returns false, the telegram is dropped without being
-                                    // logged.
-                                    if (_hwtcLCDExtractor.Extract(message, out LCDStr))
-                                    {
-                                        if (this.HWTCLCDHandler != null)
-                                        {
-                                            this.HWTCLCDHandler(LCDStr);
-                                        }
-                                        else
-                                        {
-                                            Log(TraceLevel.Info, message);
-                                        }
-
-                                    }
-                                }
-                                else
-                                {
-                                    // Lines that no filter accepts are logged. If logging itself
-                                    // throws, the line goes to the console.
-                                    try
-                                    {
-                                        Log(TraceLevel.Info, message);
-                                    }
-                                    catch
-                                    {
-                                        Console.WriteLine(message);
-                                    }
-                                }
-                            }
-                            catch
-                            {
-                                Console.WriteLine(message);
-                            }
-                        }
+                        Log(TraceLevel.Info, message);
                     }
                 }
+                //in case of failure?
+                return result;
+            }
+            else
+            {
+                // Log passes a text without arguments on as it is; should logging throw, the line
+                // falls back to the console.
+                try
+                {
+                    Log(TraceLevel.Info, message);
+                }
+                catch
+                {
+                    System.Console.WriteLine(message);
+                }
+                return ParseResult.UnknownMessage;
             }
         }
 
-        #endregion
+        /// <summary>
+        /// retries counts extra attempts after the first. For example, 2 gives up to 3 writes, 1.5
+        /// s apart. It blocks the caller while waiting.
+        /// </summary>
+        public bool SendData(byte[] data, int retries)
+        {
+            bool sent = SendData(data);
 
-        #region command handling
+            while (!sent)
+            {
+                retries--;
+                if (retries < 0)
+                    break;
+
+                Thread.Sleep(1500);
+
+                sent = SendData(data);
+            }
+
+            return sent;
+        }
 
         /// <summary>
-        /// Raises DTR around the write and keeps it raised for one millisecond per byte, which is
-        /// 10 ms for a ten-byte frame, before lowering it. Any exception, including a null or
-        /// closed port, returns false, and nothing is logged.
+        /// Any write failure, such as a closed port or a write timeout, returns false instead of
+        /// throwing.
         /// </summary>
         public bool SendData(byte[] data)
         {
-
             try
             {
-                _serialDevice.DtrEnable = true;
                 _serialDevice.Write(data, 0, data.Length);
-                Thread.Sleep(data.Length);
-                _serialDevice.DtrEnable = false;
             }
             catch
             {
                 return false;
             }
+
             return true;
         }
 
         /// <summary>
-        /// Sends the setpoint in hundredths as a signed 32-bit value. The frame is four header
-        /// bytes, the command byte, four value bytes with the most significant first, and the
-        /// terminator byte, ten bytes in all.
+        /// Frame layout: "SYNC", the type byte, 4 value bytes taken as-is from command.Data, then
+        /// ';'. Data must hold at least 4 bytes. addNewline appends CR LF, making 12 bytes.
+        /// </summary>
+        public bool SendCommand(HWTCCommand command, int retries = 0, bool addNewline = false)
+        {
+            byte[] valueAsByteArray = command.Data;
+            int length = 10;
+            if (addNewline)
+                length += 2;
+            byte[] data = new byte[length];
+            data[0] = (byte)'S';
+            data[1] = (byte)'Y';
+            data[2] = (byte)'N';
+            data[3] = (byte)'C';
+            data[4] = (byte)command.CommandType;//param = setpoint = 9
+            data[5] = valueAsByteArray[0];
+            data[6] = valueAsByteArray[1];
+            data[7] = valueAsByteArray[2];
+            data[8] = valueAsByteArray[3];
+            data[9] = (byte)';';
+            if (addNewline)
+            {
+                data[10] = (byte)'\r';
+                data[11] = (byte)'\n';
+            }
+
+            return SendData(data, retries);
+        }
+
+        /// <summary>
+        /// Sends the value × 100 as a signed 32-bit big-endian integer. Example: 55.5 gives 5550 =
+        /// 0x000015AE, sent as 00 00 15 AE. Values above about 21 474 836 throw OverflowException
+        /// from Convert.ToInt32.
         /// </summary>
         public int Command_SetPoint(double setpoint)
         {
-            long ulsetpoint = 0;
+            long setpointAsInt = 0;
+            setpoint = setpoint * 100;
+            // Convert.ToInt32 rounds to nearest, with halves going to even, so 0.125 × 100 = 12.5
+            // becomes 12.
+            setpointAsInt = Convert.ToInt32(setpoint);
 
-            setpoint *= 100.0;
+            byte[] data = new byte[] { (byte)'S', (byte)'Y', (byte)'N', (byte)'C', 9, (byte)(0), (byte)(0), (byte)(0), (byte)(0), 59 };
+            // Negative values are sign-extended into the long, so the masks produce two's
+            // complement. Example: -5.0 gives -500, sent as FF FF FE 0C.
+            data[5] = (byte)(((setpointAsInt & 0xff000000) >> 24));
+            data[6] = (byte)(((setpointAsInt & 0x00ff0000) >> 16));
+            data[7] = (byte)(((setpointAsInt & 0x0000ff00) >> 8));
+            data[8] = (byte)(((setpointAsInt & 0x000000ff)));
 
-            // Convert.ToInt32 rounds to the nearest integer, sending halves to the even neighbour.
-            // For example, 55.5 becomes 5550, which is 0x000015AE and goes out as 00 00 15 AE. A
-            // result outside the Int32 range throws OverflowException before anything is sent.
-            ulsetpoint = Convert.ToInt32(setpoint);
-
-            byte[] data = new byte[] { /* Header */ 0x53, 0x59, 0x4E, 0x43, 
-                                       /* ParamType */ COMMAND_SETPOINT, 
-                                       /* setpoint value */ 0, 0, 0, 
-                                       /* setpoint value */ 0, /* Terminator */ 0x3B 
-                                    };
-            // Each mask on the long picks out one byte. A negative setpoint such as -1.5 gives
-            // -150, which goes out in two's complement as FF FF FF 6A.
-            data[5] = (byte)((ulsetpoint & 0xFF000000) >> 24);
-            data[6] = (byte)((ulsetpoint & 0x00FF0000) >> 16);
-            data[7] = (byte)((ulsetpoint & 0x0000FF00) >> 8);
-            data[8] = (byte)((ulsetpoint & 0x000000FF));
-            /* Retry tests until COM device allows proper operation */
+            // Up to 3 attempts, with a 1.5 s wait and then a 2 s wait. The method returns 0 once
+            // the frame was sent, or -1 when all three attempts failed.
             if (!SendData(data))
             {
-                // Makes up to three attempts in total, waiting 1.5 s and then 2 s between them,
-                // all on the calling thread. 0 is returned once a frame was sent, -1 when all
-                // three attempts failed.
                 Thread.Sleep(1500);
+
                 if (!SendData(data))
                 {
                     Thread.Sleep(2000);
+
                     if (!SendData(data)) return -1;
                 }
             }
+
             return 0;
         }
-
-        #region new controller
-
-        /// <summary>
-        /// Uses the same hundredths encoding as Command_SetPoint under command 12. For example, 2.5
-        /// becomes 250 and goes out as 00 00 00 FA.
-        /// </summary>
         public int Command_SetWarmupBoost(double warmupboost)
         {
-            long ulwarmupboost = 0;
+            long warmupboostAsInt = 0;
+            warmupboost = warmupboost * 100;
+            warmupboostAsInt = Convert.ToInt32(warmupboost);
 
-            warmupboost *= 100.0;
+            byte[] data = new byte[] { (byte)'S', (byte)'Y', (byte)'N', (byte)'C', COMMAND_WARMUPBOOST, (byte)(0), (byte)(0), (byte)(0), (byte)(0), 59 };
+            data[5] = (byte)(((warmupboostAsInt & 0xff000000) >> 24));
+            data[6] = (byte)(((warmupboostAsInt & 0x00ff0000) >> 16));
+            data[7] = (byte)(((warmupboostAsInt & 0x0000ff00) >> 8));
+            data[8] = (byte)(((warmupboostAsInt & 0x000000ff)));
 
-            ulwarmupboost = Convert.ToInt32(warmupboost);
-
-            byte[] data = new byte[] { /* Header */ 0x53, 0x59, 0x4E, 0x43, 
-                                       /* ParamType */ COMMAND_WARMUPBOOST, 
-                                       /* warmupboost value */ 0, 0, 0, 
-                                       /* warmupboost value */ 0, /* Terminator */ 0x3B 
-                                    };
-            data[5] = (byte)((ulwarmupboost & 0xFF000000) >> 24);
-            data[6] = (byte)((ulwarmupboost & 0x00FF0000) >> 16);
-            data[7] = (byte)((ulwarmupboost & 0x0000FF00) >> 8);
-            data[8] = (byte)((ulwarmupboost & 0x000000FF));
-            /* Retry tests until COM device allows proper operation */
             if (!SendData(data))
             {
                 Thread.Sleep(1500);
+
                 if (!SendData(data))
                 {
                     Thread.Sleep(2000);
+
                     if (!SendData(data)) return -1;
                 }
             }
             return 0;
         }
-
-        /// <summary>
-        /// With PressureMode true the pressure goes out in hundredths, so 1.8 sends 00 00 00 B4.
-        /// With it false, all four value bytes become FF. The conversion still runs first, so an
-        /// out-of-range pressure throws even when the mode is off.
-        /// </summary>
         public int Command_SetPressure(bool PressureMode, double pressure)
         {
-            long ulpressure = 0;
-
-            pressure *= 100.0;
-
-            ulpressure = Convert.ToInt32(pressure);
-
+            long pressureAsInt = 0;
+            pressure = pressure * 100;
+            pressureAsInt = Convert.ToInt32(pressure);
+            // With PressureMode false, all four value bytes are 0xFF, whatever pressure was given.
             if (!PressureMode)
             {
-                ulpressure = 0xFFFFFFFF;
+                pressureAsInt = 0xffffffff;
             }
 
-            byte[] data = new byte[] { /* Header */ 0x53, 0x59, 0x4E, 0x43, 
-                                       /* ParamType */ COMMAND_PRESSURE, 
-                                       /* pressure */ 0, 0, 0, 
-                                       /* pressure */ 0, /* Terminator */ 0x3B 
-                                    };
-            data[5] = (byte)((ulpressure & 0xFF000000) >> 24);
-            data[6] = (byte)((ulpressure & 0x00FF0000) >> 16);
-            data[7] = (byte)((ulpressure & 0x0000FF00) >> 8);
-            data[8] = (byte)((ulpressure & 0x000000FF));
-            /* Retry tests until COM device allows proper operation */
+            byte[] data = new byte[] { (byte)'S', (byte)'Y', (byte)'N', (byte)'C', COMMAND_PRESSURE, (byte)(0), (byte)(0), (byte)(0), (byte)(0), 59 };
+            data[5] = (byte)(((pressureAsInt & 0xff000000) >> 24));
+            data[6] = (byte)(((pressureAsInt & 0x00ff0000) >> 16));
+            data[7] = (byte)(((pressureAsInt & 0x0000ff00) >> 8));
+            data[8] = (byte)(((pressureAsInt & 0x000000ff)));
+
             if (!SendData(data))
             {
                 Thread.Sleep(1500);
+
                 if (!SendData(data))
                 {
                     Thread.Sleep(2000);
+
                     if (!SendData(data)) return -1;
                 }
             }
@@ -708,84 +884,90 @@ namespace HWTCLib
         }
 
         /// <summary>
-        /// Only byte 5 carries the flag, 1 for comfort and 0 otherwise. Bytes 6 to 8 stay zero.
+        /// true maps to COMFORT, false to ECO.
         /// </summary>
         public int Command_SetLegionella(bool LegionellaComfort)
         {
-            byte ullegionella = 0;
-
             if (LegionellaComfort)
-            {
-                ullegionella = 1;
-            }
+                return Command_SetLegionella(HWTCParam.EcoModeEnum.COMFORT);
             else
-            {
-                ullegionella = 0;
-            }
+                return Command_SetLegionella(HWTCParam.EcoModeEnum.ECO);
+        }
 
-            byte[] data = new byte[] { /* Header */ 0x53, 0x59, 0x4E, 0x43, 
-                                       /* ParamType */ COMMAND_LEGIONELLA, 
-                                       /* legionella comfort flag */ 0, 0, 0, 
-                                       /* unused */ 0, /* Terminator */ 0x3B 
-                                    };
-            data[5] = ullegionella;
-            /* Retry tests until COM device allows proper operation */
+        public int Command_SetLegionella(HWTCParam.EcoModeEnum EcoMode)
+        {
+
+            byte LegionellaAsByte = 0;
+            LegionellaAsByte = (byte)EcoMode;
+
+            byte[] data = new byte[] { (byte)'S', (byte)'Y', (byte)'N', (byte)'C', COMMAND_LEGIONELLA, (byte)(0), (byte)(0), (byte)(0), (byte)(0), 59 };
+            // The mode goes as a single byte in the first value position. The other three stay 0.
+            data[5] = LegionellaAsByte;
+
             if (!SendData(data))
             {
                 Thread.Sleep(1500);
+
                 if (!SendData(data))
                 {
                     Thread.Sleep(2000);
+
                     if (!SendData(data)) return -1;
                 }
             }
             return 0;
         }
-                
-        /// <summary>
-        /// Takes no argument and sends a fixed frame whose four value bytes are all 0xFF.
-        /// </summary>
+
+
         public int Command_ClearCounters()
         {
-            byte[] data = new byte[] {  /* Header */ 0x53, 0x59, 0x4E, 0x43, 
-                                        /* ParamType */ COMMAND_CLEARCOUNTERS, 
-                                        /* energy value */ 0xFF, 0xFF, 0xFF, 
-                                        /* water value */ 0xFF, /* Terminator */ 0x3B 
-                                    };
+            // All value bytes 0xFF. The list below names the counters the controller keeps.
+            byte[] data = new byte[] { (byte)'S', (byte)'Y', (byte)'N', (byte)'C', COMMAND_CLEARCOUNTERS, 0xff, 0xff, 0xff,0xff, 59 };
+            // 1 = timestamp;
+            // 2 = connection interruptions;
+            // 3 = flowsensor pulses;
+            // 4 pump run time;
+            // 5 flame on time;
+            // 6 dhw demand time;
+            // 7 ch demand time;
+            // 8 dhw & ch demand time.
 
-            /* Retry tests until COM device allows proper operation */
             if (!SendData(data))
             {
                 Thread.Sleep(1500);
+
                 if (!SendData(data))
                 {
                     Thread.Sleep(2000);
+
                     if (!SendData(data)) return -1;
                 }
             }
             return 0;
         }
 
-        #endregion
-
-        /// <summary>
-        /// The value bytes are all zero, so command 13 alone selects the action.
-        /// </summary>
         public int Command_Store()
         {
-            byte[] data = new byte[] { /* Header */ 0x53, 0x59, 0x4E, 0x43, 
-                                       /* ParamType */ COMMAND_STORE, 
-                                        /* Store any changes to FRAM */ 0x00, 0x00, 0x00, 
-                                        /* Store any changes to FRAM */ 0x00, /* Terminator */ 0x3B 
-                                    };
-
-            /* Retry tests until COM device allows proper operation */
+            byte[] data = new byte[]{
+										(byte)'S',
+										(byte)'Y',
+										(byte)'N',
+										(byte)'C',
+										COMMAND_STORE,
+										(byte)(0),
+										(byte)(0),
+										(byte)(0),
+										(byte)(0),
+										59
+									};
             if (!SendData(data))
             {
                 Thread.Sleep(1500);
+
                 if (!SendData(data))
                 {
                     Thread.Sleep(2000);
+
                     if (!SendData(data)) return -1;
                 }
             }
@@ -793,180 +975,182 @@ namespace HWTCLib
         }
 
         /// <summary>
-        /// Only sends the request. The reply arrives later through Parse as a parameter telegram.
-        /// CommandCallback_getParam wraps this call so that a missing reply is reported.
+        /// The reply arrives asynchronously as a parameter line in Parse. Use
+        /// CommandCallback_getParam to get a timeout as well.
         /// </summary>
         public int Command_GetParam()
         {
-            byte[] data = new byte[] { /* Header */ 0x53, 0x59, 0x4E, 0x43, 
-                                       /* ParamType */ COMMAND_GETPARAM, 
-                                        /* unused */ 0x00, 0x00, 0x00, 
-                                        /* unused */ 0x00, /* Terminator */ 0x3B 
-                                    };
-
-            /* Retry tests until COM device allows proper operation */
+            byte[] data = new byte[]{
+										(byte)'S',
+										(byte)'Y',
+										(byte)'N',
+										(byte)'C',
+										COMMAND_GETPARAM,
+										(byte)(0),
+										(byte)(0),
+										(byte)(0),
+										(byte)(0),
+										59
+									};
             if (!SendData(data))
             {
                 Thread.Sleep(1500);
+
                 if (!SendData(data))
                 {
                     Thread.Sleep(2000);
+
                     if (!SendData(data)) return -1;
                 }
             }
             return 0;
         }
 
-        /// <summary>
-        /// number picks a slot 0 to 8 through the table below; for example, number 3 sends command
-        /// 25. Any other number throws IndexOutOfRangeException before sending. The value goes out
-        /// in hundredths, like the setpoint.
-        /// </summary>
-        public int Command_SandboxSetParam(int number, double param_value)
-        {
-            long ullparam_value = 0;
-            int[] SandBoxParam = new int[] { 18, 19, 20, 25, 26, 27, 28, 29, 30 };
+		/// <summary>
+		/// number selects the slot and must be 0 to 8, or the array index throws. The value is
+		/// scaled × 100 like the setpoint.
+		/// </summary>
+		public int Command_SandboxSetParam(int number, double param_value)
+		{
+			byte[] commands = new byte[9] { COMMAND_SANDBOXSETPARAM0, COMMAND_SANDBOXSETPARAM1, COMMAND_SANDBOXSETPARAM2,
+				COMMAND_SETSANBOXPARAM3, COMMAND_SETSANBOXPARAM4, COMMAND_SETSANBOXPARAM5, 
+				COMMAND_SETSANBOXPARAM6, COMMAND_SETSANBOXPARAM7, COMMAND_SETSANBOXPARAM8 };
 
-            ullparam_value = Convert.ToInt32(param_value * 100.0);
+			long param_value_as_int = Convert.ToInt32(param_value * 100);
 
-            byte[] data = new byte[] { /* Header */ 0x53, 0x59, 0x4E, 0x43, 
-                                       /* ParamType */ (byte) SandBoxParam[number], 
-                                       /* param value */ 0, 0, 0,
-                                       /* param value */ 0,
-                                       /* Terminator */ 0x3B 
-                                    };
-            data[5] = (byte)((ullparam_value & 0xFF000000) >> 24);
-            data[6] = (byte)((ullparam_value & 0x00FF0000) >> 16);
-            data[7] = (byte)((ullparam_value & 0x0000FF00) >> 8);
-            data[8] = (byte)((ullparam_value & 0x000000FF) >> 0);
+			byte[] data = new byte[]{
+										(byte)'S',
+										(byte)'Y',
+										(byte)'N',
+										(byte)'C',
+										0,
+										(byte)(0),
+										(byte)(0),
+										(byte)(0),
+										(byte)(0),
+										59
+		                             };
+			data[4] = commands[number];
+			data[5] = (byte)(((param_value_as_int & 0xff000000) >> 24));
+			data[6] = (byte)(((param_value_as_int & 0x00ff0000) >> 16));
+			data[7] = (byte)(((param_value_as_int & 0x0000ff00) >> 8));
+			data[8] = (byte)(((param_value_as_int & 0x000000ff)));
 
-            /* Retry tests until COM device allows proper operation */
-            if (!SendData(data))
-            {
-                Thread.Sleep(1500);
-                if (!SendData(data))
-                {
-                    Thread.Sleep(2000);
-                    if (!SendData(data)) return -1;
-                }
-            }
-            return 0;
-        }
+			if (!SendData(data))
+			{
+				Thread.Sleep(1500);
 
-        /// <summary>
-        /// Command 17 with all value bytes zero, sent with the usual three attempts.
-        /// </summary>
+				if (!SendData(data))
+				{
+					Thread.Sleep(2000);
+
+					if (!SendData(data)) return -1;
+				}
+			}
+			return 0;
+		}
+
         public int Command_SandboxRestart()
         {
-            byte[] data = new byte[] { /* Header */ 0x53, 0x59, 0x4E, 0x43, 
-                                       /* ParamType */ COMMAND_SANBOXRESTART, 
-                                       /* restart sandbox */ 0x0, 0, 0, 
-                                       /* unused */ 0,
-                                       /* Terminator */ 0x3B 
-                                    };
-            /* Retry tests until COM device allows proper operation */
+            byte[] data = new byte[]{
+										(byte)'S',
+										(byte)'Y',
+										(byte)'N',
+										(byte)'C',
+										COMMAND_SANBOXRESTART,
+										(byte)(0),
+										(byte)(0),
+										(byte)(0),
+										(byte)(0),
+										59
+									};
+
             if (!SendData(data))
             {
                 Thread.Sleep(1500);
+
                 if (!SendData(data))
                 {
                     Thread.Sleep(2000);
+
                     if (!SendData(data)) return -1;
                 }
             }
             return 0;
         }
-
         /// <summary>
-        /// Sends intValue unscaled under any command byte, using the same big-endian layout. For
-        /// example, command 23 with 300 sends 00 00 01 2C. Converting an int to Int32 leaves it
-        /// unchanged.
+        /// Sends intValue unscaled as a signed 32-bit big-endian integer with the given type byte.
         /// </summary>
         public int Command_SendInt32(byte command, int intValue)
         {
-            long ullIntValue = 0;
+            long intValueAsInt = 0;
+            intValueAsInt = Convert.ToInt32(intValue);
 
-            ullIntValue = Convert.ToInt32(intValue);
+            byte[] data = new byte[] { (byte)'S', (byte)'Y', (byte)'N', (byte)'C', 0, (byte)(0), (byte)(0), (byte)(0), (byte)(0), 59 };
+            data[4] = command;
+            data[5] = (byte)(((intValueAsInt & 0xff000000) >> 24));
+            data[6] = (byte)(((intValueAsInt & 0x00ff0000) >> 16));
+            data[7] = (byte)(((intValueAsInt & 0x0000ff00) >> 8));
+            data[8] = (byte)(((intValueAsInt & 0x000000ff)));
 
-            byte[] data = new byte[] { /* Header */ 0x53, 0x59, 0x4E, 0x43, 
-                                       /* ParamType */ (byte) 0,
-                                       /* Command value */ 0, 0, 0,
-                                       /* Command value */ 0,
-                                       /* Terminator */ 0x3B 
-                                    };
-            data[4] = (byte)command;
-            data[5] = (byte)((ullIntValue & 0xFF000000) >> 24);
-            data[6] = (byte)((ullIntValue & 0x00FF0000) >> 16);
-            data[7] = (byte)((ullIntValue & 0x0000FF00) >> 8);
-            data[8] = (byte)((ullIntValue & 0x000000FF) >> 0);
-
-            /* Retry tests until COM device allows proper operation */
             if (!SendData(data))
             {
                 Thread.Sleep(1500);
+
                 if (!SendData(data))
                 {
                     Thread.Sleep(2000);
+
                     if (!SendData(data)) return -1;
                 }
             }
             return 0;
         }
-
+        public int Command_Shutoff(bool bValue)
+        {
+            return Command_SendBool(COMMAND_SETPREPAYSHUTOFF, bValue);
+        }
+        public int Command_CHCtrl(bool bValue)
+        {
+            return Command_SendBool(COMMAND_SETCENTRALHEATINGCONTROL, bValue);
+        }
         /// <summary>
-        /// Writes 1 or 0 into byte 5 under the given command and leaves bytes 6 to 8 zero. This is
-        /// the same layout that Command_SetLegionella and Command_SetHEProtectionMode build by
-        /// hand.
+        /// true sends 1 and false sends 0 in the first value byte.
         /// </summary>
         public int Command_SendBool(byte command, bool bValue)
         {
-            byte ullb = 0;
+            byte Value = 0;
+            if (bValue) Value = 1;
+            else Value = 0;
 
-            if (bValue)
-            {
-                ullb = 1;
-            }
-            else
-            {
-                ullb = 0;
-            }
+            byte[] data = new byte[] { (byte)'S', (byte)'Y', (byte)'N', (byte)'C', 0, (byte)(0), (byte)(0), (byte)(0), (byte)(0), 59 };
+            data[4] = command;
+            data[5] = Value;
 
-            byte[] data = new byte[] { /* Header */ 0x53, 0x59, 0x4E, 0x43, 
-                                       /* ParamType */ (byte) 0,
-                                       /* Command value */ 0,
-                                       /* unused */ 0, 0, 
-                                       /* unused */ 0,
-                                       /* Terminator */ 0x3B 
-                                    };
-            data[4] = (byte)command;
-            data[5] = ullb;
-            /* Retry tests until COM device allows proper operation */
             if (!SendData(data))
             {
                 Thread.Sleep(1500);
+
                 if (!SendData(data))
                 {
                     Thread.Sleep(2000);
+
                     if (!SendData(data)) return -1;
                 }
             }
             return 0;
         }
 
+
         /// <summary>
-        /// Scales by 100 and rounds the same way as Command_SetPoint, so 45.25 goes out as 4525.
-        /// Values beyond about 21474836.47 overflow Int32 and throw before sending.
+        /// Scales by 100 before sending. Example: a curve K of 1.35 is sent as 135.
         /// </summary>
         public int Command_SendFloat(byte command, double floatValue)
         {
-            floatValue *= 100.0;
+            
+            floatValue = floatValue * 100;
             return Command_SendInt32(command, Convert.ToInt32(floatValue));
         }
-
-        /// <summary>
-        /// The return limit goes out in hundredths through Command_SendFloat, and the supply value
-        /// below does the same.
-        /// </summary>
         public int Command_SetDHReturnLimit(double dhreturnlimit)
         {
             return Command_SendFloat(COMMAND_DHRETURNLIMIT, dhreturnlimit);
@@ -977,139 +1161,119 @@ namespace HWTCLib
             return Command_SendFloat(COMMAND_HESUPPLY, hesupply);
         }
 
-        /// <summary>
-        /// The pump timeout goes out exactly as given, with no scaling.
-        /// </summary>
         public int Command_SetPumpTimeout(int pumptimeout)
         {
             return Command_SendInt32(COMMAND_SETPUMPTIMEOUT, pumptimeout);
         }
 
-        /// <summary>
-        /// The eco-heat time goes out unscaled, while the eco-heat temperature below is multiplied
-        /// by 100.
-        /// </summary>
         public int Command_SetEcoHeatTime(int durationMIN)
         {
             return Command_SendInt32(COMMAND_SETDHWEXCHANGERECOHEAT_TIME, durationMIN);
         }
-
         public int Command_SetEcoHeatTemperature(double temperature)
         {
             return Command_SendFloat(COMMAND_SETDHWEXCHANGERECOHEAT_TEMPERATURE, temperature);
         }
-
         public int Command_SetAntiLegionella(bool yesno)
         {
             return Command_SendBool(COMMAND_SETDHWEXCHANGERANTILEGIONELLA, yesno);
         }
 
-        /// <summary>
-        /// Builds the same one-byte flag frame as Command_SendBool, under command 24.
-        /// </summary>
         public int Command_SetHEProtectionMode(bool mode)
         {
-            byte ullmode = 0;
+            byte Boost = 0;
+            if (mode) Boost = 1;
+            else Boost = 0;
 
-            if (mode)
-            {
-                ullmode = 1;
-            }
-            else
-            {
-                ullmode = 0;
-            }
+            byte[] data = new byte[] { (byte)'S', (byte)'Y', (byte)'N', (byte)'C', COMMAND_SETHEPROTECTIONMODE, (byte)(0), (byte)(0), (byte)(0), (byte)(0), 59 };
+            data[5] = Boost;
 
-            byte[] data = new byte[] { /* Header */ 0x53, 0x59, 0x4E, 0x43, 
-                                       /* ParamType */ COMMAND_SETHEPROTECTIONMODE, 
-                                       /* protection mode flag */ 0, 0, 0, 
-                                       /* unused */ 0, /* Terminator */ 0x3B 
-                                    };
-            data[5] = ullmode;
-            /* Retry tests until COM device allows proper operation */
             if (!SendData(data))
             {
                 Thread.Sleep(1500);
+
                 if (!SendData(data))
                 {
                     Thread.Sleep(2000);
+
                     if (!SendData(data)) return -1;
                 }
             }
             return 0;
-
         }
-
-        #endregion
-
-        #region CommandTimer       
-
+        public int Command_SetPumpProtection(bool enable)
+        {
+            return Command_SendBool(COMMAND_SETPUMPPROTECTION, enable);
+        }
+        public int Command_SetHeaterCurveK(double kvalue)
+        {
+            return Command_SendFloat(COMMAND_SETHEATERCURVE_K, kvalue);
+        }
+        public int Command_SetHeaterCurveOffset(double offset)
+        {
+            return Command_SendFloat(COMMAND_SETHEATERCURVE_OFFSET, offset);
+        }
+        public int Command_SetOutsideTemperature(double temperature)
+        {
+            return Command_SendFloat(COMMAND_SETOUTSIDETEMP, temperature);
+        }
         /// <summary>
-        /// Arms the five-second reply timer before sending. A reply that arrives while SendData is
-        /// still sleeping therefore finds the timer armed and stops it. Time spent on send retries,
-        /// up to 3.5 s of pauses, counts against those five seconds.
+        /// The timer is armed before the request is written, so even an immediate reply finds it
+        /// armed and cancels it.
         /// </summary>
         public void CommandCallback_getParam()
         {
             CommandTimerInit();
-            Command_GetParam();            
+            Command_GetParam();
         }
 
         /// <summary>
-        /// Command Timeout generate a time out event for a not given answer. 
+        /// Fires on a thread-pool thread 5 s after arming. An event with no parameter data tells
+        /// listeners the request got no reply.
         /// </summary>
-        /// <param name="state"></param>
         private void CommandTimerCallback(object state)
         {
-            // Runs on a thread-pool thread. If no reply has cleared the flag, subscribers get
-            // OnUpdateHWTCParam with hwtc_param null, so a null record marks a timeout rather than
-            // data.
             lock (_commandLock)
-            if ( _bCommandTimerArmed )
+            if (_bCommandTimerArmed)
             {
-                if (OnUpdateHWTCParam != null)
+                if (HWTCParamUpdate != null)
                 {
-                    HWTCParamEventArgs args = new HWTCParamEventArgs();
-                    OnUpdateHWTCParam(this, args);
+                    HWTCParamEventArgs e = new HWTCParamEventArgs();
+                    HWTCParamUpdate(this, e);
+
                 }
                 _bCommandTimerArmed = false;
             }
         }
 
         /// <summary>
-        /// Creates the timer on first use and re-arms it after that. Each call restarts the full
-        /// five seconds, even if an earlier request is still pending.
+        /// Re-arming restarts the 5 s window, so repeated requests share one timer.
         /// </summary>
         private void CommandTimerInit()
         {
             if (_CommandTimer == null)
             {
-                _CommandTimer = new Timer(
-                            new TimerCallback(CommandTimerCallback),
-                            null,
-                            TIME_COMMANDTIMEOUT_IN_MILLISECONDS,
-                            -1);  //this disables the periodic timer
+                _CommandTimer = new System.Threading.Timer(CommandTimerCallback, null, TIME_COMMANDTIMEOUT_IN_MILLISECONDS, -1);
             }
             else
             {
-                _CommandTimer.Change(
-                            TIME_COMMANDTIMEOUT_IN_MILLISECONDS,
-                            -1);
+                _CommandTimer.Change(TIME_COMMANDTIMEOUT_IN_MILLISECONDS, -1);
             }
 
-            // now our timer is armed
             _bCommandTimerArmed = true;
         }
+        private volatile bool _shouldStop;
 
-        #endregion
+        #region IDisposable Members
 
-        #region dispose
-
-        /// <summary>
-        /// Set in the finally block of Dispose(bool), so a second Dispose call does nothing.
-        /// </summary>
         private bool IsDisposed { get; set; }
 
+        /// <summary>
+        /// Dispose method
+        /// </summary>
+        /// <remarks>
+        /// Disposes of the resources (other than memory) used by the class.
+        /// </remarks>
         public void Dispose()
         {
             Dispose(true);
@@ -1117,11 +1281,13 @@ namespace HWTCLib
         }
 
         /// <summary>
-        /// With disposing true, both timers, the log writer and the port are released and their
-        /// fields set to null. When called from the finalizer with false, no managed object is
-        /// touched. IsDisposed is set in finally, so even a throw during release leaves the object
-        /// marked disposed.
+        /// Internal Dispose
         /// </summary>
+        /// <param name="disposing">
+        /// Boolean value indicating whether or not this method has been called
+        /// by the user.  If TRUE, methods within the object may also be referenced.
+        /// If false, the only references allowed are to member variables.
+        /// </param>
         protected virtual void Dispose(bool disposing)
         {
             try
@@ -1129,7 +1295,9 @@ namespace HWTCLib
                 if (!IsDisposed)
                 {
                     if (disposing)
-                    {                        
+                    {
+                        // Dispose managed resources here
+
                         if (_timer != null)
                         {
                             _timer.Dispose();
@@ -1154,6 +1322,7 @@ namespace HWTCLib
                             _serialDevice.Dispose();
                             _serialDevice = null;
                         }
+
                     }
                 }
             }
@@ -1165,116 +1334,28 @@ namespace HWTCLib
 
         ~Worker()
         {
-            // Called only if Dispose was never called, and because it passes false it releases
-            // nothing.
             Dispose(false);
         }
 
         #endregion
-        #region logging
-        /// <summary>
-		/// Log event interface which can be subscribed by
-		/// any class wishing to provide extended logging
-		/// capabilities
-		/// </summary>
-		public event OnLogging Logging;
 
-		/// <summary>
-		/// Internal method which checks if an event has been
-		/// registered with this class, and if so raises it.
-		/// Otherwise the message goes to the trace output.
-		/// </summary>
-		/// <param name="Level"></param>
-		/// <param name="messageObj"></param>
-		/// <param name="args"></param>
-		private void Log(TraceLevel Level, object messageObj, params object[] args)
-		{
-			// The text goes through String.Format only when args are given, so literal braces in a
-			// text without args, such as a path or exception text, are kept as they are.
-			string message = messageObj.ToString(); // Hack because format doesn't cope.
-			string lmessage = args.Length > 0 ? String.Format(message, args) : message;
-            if (Logging != null)
-            {
-                Logging(Level, lmessage);
-            }
-            else
-            {
-                Trace.WriteLine(lmessage);
-            }
-		}
-        #endregion
-    }
-	
-	/// <summary>
-	/// Carries the record Parse built from one data telegram to OnUpdateHWTCData subscribers.
-	/// </summary>
-	public class HWTCDataEventArgs : EventArgs
-	{
-		public HWTCData hwtc_data
-        {
-		    get;
-		    set;
-		}
-
-		public HWTCDataEventArgs(HWTCData data)
-		{
-			hwtc_data = data; 
-		}
-    }
-
-    public class HWTCStatEventArgs : EventArgs
-    {
-        public HWTCStat hwtc_stat
-        {
-            get;
-            set;
-        }
-
-        public HWTCStatEventArgs(HWTCStat data)
-        {
-            hwtc_stat = data;
-        }
-    }
-
-    public class HWTCParamEventArgs : EventArgs
-    {
-        public HWTCParam hwtc_param
-        {
-            get;
-            set;
-        }
+        public event OnLogging Logging;
 
         /// <summary>
-        /// Leaves hwtc_param null. CommandTimerCallback uses this constructor to report a reply
-        /// timeout.
+        /// Local Log Handler
         /// </summary>
-        public HWTCParamEventArgs()
+        /// <remarks>
+        /// Passes the message to the user supplied logging handler.
+        /// </remarks>
+        private void Log(TraceLevel Level, object messageObj, params object[] args)
         {
-            hwtc_param = null;
-        }
+            string msg = messageObj.ToString();
 
-        public HWTCParamEventArgs(HWTCParam data)
-        {
-            hwtc_param = data;
-        }
-    }
-
-    public class HWTCSandEventArgs : EventArgs
-    {
-        public HWTCSand hwtc_sand
-        {
-            get;
-            set;
-        }
-
-        public HWTCSandEventArgs()
-        {
-            hwtc_sand = null;
-        }
-
-        public HWTCSandEventArgs(HWTCSand data)
-        {
-            hwtc_sand = data;
+            string sMsg = args.Length > 0 ? string.Format(msg, args) : msg;
+            if (Logging != null)
+                Logging(Level, sMsg);
+            else
+                System.Diagnostics.Trace.WriteLine(sMsg);
         }
     }
 }
