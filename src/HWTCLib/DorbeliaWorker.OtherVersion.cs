@@ -46,7 +46,7 @@ namespace HWTCLib
 
         private const byte DORBELIA_STX = (byte)'r';
         private const byte DORBELIA_MEASUREMENT_LEN = 8;
-        private const byte DORBELIA_MEASUREMENT_TT = (byte)0x80;
+        private const byte DORBELIA_MEASUREMENT_TT = 0x80;
         private const byte DORBELIA_BROADCAST = 0xEE;
         private const byte CMD_READDATA = 0;
         private const byte CMD_SET_RUNTIME = 1;
@@ -205,7 +205,7 @@ namespace HWTCLib
                 _serialDevice = new System.IO.Ports.SerialPort();
                 _serialDevice.PortName = ComPort;
                 _serialDevice.BaudRate = 9600;
-                _serialDevice.DataBits = (int)8;
+                _serialDevice.DataBits = 8;
                 _serialDevice.Parity = Parity.None;
                 _serialDevice.StopBits = StopBits.One;
                 _serialDevice.Handshake = Handshake.None;

@@ -513,22 +513,22 @@ namespace HWTCLib
             {
                 case DATAID_PDIFF:
                     {
-                        dorbeliadata.hwtc_dorbelia_diff = (double)(((double)ppkt.data * PRIROLIN_DIFFSCALE) / PRIROLIN_DIVIDER);
+                        dorbeliadata.hwtc_dorbelia_diff = ((double)ppkt.data * PRIROLIN_DIFFSCALE) / PRIROLIN_DIVIDER;
                     }
                     break;
                 case DATAID_PRESSURE:
                     {
-                        dorbeliadata.hwtc_dorbelia_pressure = (double)(((double)ppkt.data * PRIROLIN_PSCALE) / PRIROLIN_DIVIDER);
+                        dorbeliadata.hwtc_dorbelia_pressure = ((double)ppkt.data * PRIROLIN_PSCALE) / PRIROLIN_DIVIDER;
                     }
                     break;
                 case DATAID_TEMP:
                     {
-                        dorbeliadata.hwtc_dorbelia_temperature = (double)(((double)ppkt.data * PRIROLIN_TSCALE) / PRIROLIN_DIVIDER);
+                        dorbeliadata.hwtc_dorbelia_temperature = ((double)ppkt.data * PRIROLIN_TSCALE) / PRIROLIN_DIVIDER;
                     }
                     break;
                 case DATAID_FLOW:
                     {
-                        dorbeliadata.hwtc_dorbelia_flow = (double)(((double)ppkt.data * PRIROLIN_FSCALE) / PRIROLIN_DIVIDER);
+                        dorbeliadata.hwtc_dorbelia_flow = ((double)ppkt.data * PRIROLIN_FSCALE) / PRIROLIN_DIVIDER;
                     }
                     break;
                 default:
@@ -704,9 +704,9 @@ namespace HWTCLib
 
         public int Command_ReadData(byte sensor, byte samplerate)
         {
-            // The frame is start byte, length 7, broadcast address, then 0x00, the sensor byte,
-            // the sample-rate byte and a checksum slot.
-            byte[] msg = new byte[] { DORBELIA_STX, 0x07, DORBELIA_BROADCAST, 0x00, sensor, samplerate, 0x00 };
+            // The frame is start byte, length 7, broadcast address, the read-data command, the
+            // sensor byte, the sample-rate byte and a checksum slot.
+            byte[] msg = new byte[] { DORBELIA_STX, 0x07, DORBELIA_BROADCAST, CMD_READDATA, sensor, samplerate, 0x00 };
             // The checksum slot is still zero while the sum is taken, so the checksum is the low
             // byte of the first six bytes. For sensor 0x04 and rate 0x04 the sum is 367 (0x16F),
             // so the checksum is 0x6F.

@@ -140,71 +140,71 @@ namespace HWTCLib
                             data.hwtc_control_logic_state = (UInt32)Convert.ToInt32(value);
                             break;
                         case 3:
-                            data.hwtc_flow_TappingwaterFlow = (double)Convert.ToDouble(value, provider);
+                            data.hwtc_flow_TappingwaterFlow = Convert.ToDouble(value, provider);
                             break;
                         case 4:
-                            data.hwtc_temperature_TappingwaterTemp = (double)Convert.ToDouble(value, provider);
+                            data.hwtc_temperature_TappingwaterTemp = Convert.ToDouble(value, provider);
                             break;
                         case 5:
-                            data.hwtc_temperature_DistrictHeatingTemp = (double)Convert.ToDouble(value, provider);
+                            data.hwtc_temperature_DistrictHeatingTemp = Convert.ToDouble(value, provider);
                             break;
                         case 6:
-                            data.hwtc_temperature_ColdWaterTemp = (double)Convert.ToDouble(value, provider);
+                            data.hwtc_temperature_ColdWaterTemp = Convert.ToDouble(value, provider);
                             break;
                         case 7:
                             data.hwtc_TappingValve = (UInt32)Convert.ToInt32(value);
                             break;
                         case 8:
-                            data.hwtc_control_ffw_HeatExchangePercentage = (double)Convert.ToDouble(value, provider);
+                            data.hwtc_control_ffw_HeatExchangePercentage = Convert.ToDouble(value, provider);
                             // One field fills both the heat exchange percentage and the thermostat
                             // value.
-                            data.hwtc_thermostat = (double)Convert.ToDouble(value, provider);
+                            data.hwtc_thermostat = Convert.ToDouble(value, provider);
                             break;
                         case 9:
-                            data.hwtc_control_ffw_DistrictHeatingPressureDifferential = (double)Convert.ToDouble(value, provider);
+                            data.hwtc_control_ffw_DistrictHeatingPressureDifferential = Convert.ToDouble(value, provider);
                             break;
                         case 10:
-                            data.hwtc_control_FeedForward = (double)Convert.ToDouble(value, provider);
+                            data.hwtc_control_FeedForward = Convert.ToDouble(value, provider);
                             break;
                         case 11:
-                            data.hwtc_control_PID_I = (double)Convert.ToDouble(value, provider);
+                            data.hwtc_control_PID_I = Convert.ToDouble(value, provider);
                             break;
                         case 12:
-                            data.hwtc_pressure_Value = (double)Convert.ToDouble(value, provider);
+                            data.hwtc_pressure_Value = Convert.ToDouble(value, provider);
                             break;
                         case 13:
-                            data.hwtc_flow_DistrictHeatingFlow = (double)Convert.ToDouble(value, provider);
+                            data.hwtc_flow_DistrictHeatingFlow = Convert.ToDouble(value, provider);
                             break;
                         case 14:
-                            data.hwtc_control_PID_P = (double)Convert.ToDouble(value, provider);
+                            data.hwtc_control_PID_P = Convert.ToDouble(value, provider);
                             break;
                         case 15:
-                            data.hwtc_temperature_TappingwaterError = (double)Convert.ToDouble(value, provider);
+                            data.hwtc_temperature_TappingwaterError = Convert.ToDouble(value, provider);
                             break;
                         case 16:
-                            data.hwtc_control_SetPoint = (double)Convert.ToDouble(value, provider);
+                            data.hwtc_control_SetPoint = Convert.ToDouble(value, provider);
                             break;
                         case 17:
                             data.hwtc_alarm_status = (UInt32)Convert.ToInt32(value);
                             break;
                         case 18:
-                            data.hwtc_temperature_DHReturnTemp = (double)Convert.ToDouble(value, provider);
+                            data.hwtc_temperature_DHReturnTemp = Convert.ToDouble(value, provider);
                             break;
                         case 19:
-                            data.hwtc_flow_sensor2 = (double)Convert.ToDouble(value, provider);
+                            data.hwtc_flow_sensor2 = Convert.ToDouble(value, provider);
                             break;
                         case 20:
                             // A "*" placeholder marks a missing sensor value, which stays 0.
                             if (value != "*")
-                                data.hwtc_dorbelias_temperature = (double)Convert.ToDouble(value, provider);
+                                data.hwtc_dorbelias_temperature = Convert.ToDouble(value, provider);
                             break;
                         case 21:
                             if (value != "*")
-                                data.hwtc_dorbelias_pressure = (double)Convert.ToDouble(value, provider);
+                                data.hwtc_dorbelias_pressure = Convert.ToDouble(value, provider);
                             break;
                         case 22:
                             if (value != "*")
-                                data.hwtc_dorbelias_flow = (double)Convert.ToDouble(value, provider);
+                                data.hwtc_dorbelias_flow = Convert.ToDouble(value, provider);
                             break;
                         case 23:
                             data.hwtc_valve24V_out = (UInt32)Convert.ToInt32(value);
@@ -213,13 +213,13 @@ namespace HWTCLib
                             data.hwtc_CentralHeatingValve = (UInt32)Convert.ToInt32(value);
                             break;
                         case 25:
-                            data.hwtc_flow_CentralHeatingFlow = (double)Convert.ToDouble(value, provider);
+                            data.hwtc_flow_CentralHeatingFlow = Convert.ToDouble(value, provider);
                             break;
                         case 26:
-                            data.hwtc_temperature_OutdoorTemp = (double)Convert.ToDouble(value, provider);
+                            data.hwtc_temperature_OutdoorTemp = Convert.ToDouble(value, provider);
                             break;
                         case 27:
-                            data.hwtc_centralheatingcontrol_setpoint = (double)Convert.ToDouble(value, provider);
+                            data.hwtc_centralheatingcontrol_setpoint = Convert.ToDouble(value, provider);
                             break;
                     }
                 }
@@ -235,8 +235,7 @@ namespace HWTCLib
 
         public bool Filter(string message)
         {
-            string ascii = message;
-            if (StringUtils.Contains(ascii, "DAT", StringComparison.Ordinal)) return true;
+            if (StringUtils.Contains(message, "DAT", StringComparison.Ordinal)) return true;
             else return false;
         }
         /// <summary>

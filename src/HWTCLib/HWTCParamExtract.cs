@@ -20,8 +20,7 @@ namespace HWTCLib
 		/// </summary>
 		public bool Extract(string line, HWTCParam data)
 		{
-			int param_line_begin;
-			param_line_begin = line.IndexOf("PARAM");
+			int param_line_begin = line.IndexOf("PARAM");
 			// IndexOf gives -1 when "PARAM" is absent and Substring then throws, so call Filter
 			// first. Cutting here drops any prefix before the token, such as a time column.
 			line = line.Substring(param_line_begin);
@@ -148,7 +147,7 @@ namespace HWTCLib
 		/// </summary>
 		public bool Filter(string message)
 		{
-			return (message.Contains("PARAM") ? true : false);
+			return message.Contains("PARAM");
 		}
 	}
 }

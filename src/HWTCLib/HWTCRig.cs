@@ -93,48 +93,48 @@ namespace HWTCLib
                             data.t11 = (Int32)Convert.ToDouble(m.Groups["m"].Value, provider);
                             break;
                         case 3:
-                            data.t12 = (double)Convert.ToDouble(m.Groups["m"].Value, provider);
+                            data.t12 = Convert.ToDouble(m.Groups["m"].Value, provider);
                             break;
                         case 4:
                             // Fields come as t21 before t22 and t31 before t32, which is not the
                             // order of the field declarations.
-                            data.t21 = (double)Convert.ToDouble(m.Groups["m"].Value, provider);
+                            data.t21 = Convert.ToDouble(m.Groups["m"].Value, provider);
                             break;
                         case 5:
-                            data.t22 = (double)Convert.ToDouble(m.Groups["m"].Value, provider);
+                            data.t22 = Convert.ToDouble(m.Groups["m"].Value, provider);
                             break;
                         case 6:
-                            data.t31 = (double)Convert.ToDouble(m.Groups["m"].Value, provider);
+                            data.t31 = Convert.ToDouble(m.Groups["m"].Value, provider);
                             break;
                         case 7:
-                            data.t32 = (double)Convert.ToDouble(m.Groups["m"].Value, provider);
+                            data.t32 = Convert.ToDouble(m.Groups["m"].Value, provider);
                             break;
                         case 8:
                             data.q1 = (Int32)Convert.ToDouble(m.Groups["m"].Value, provider);
                             break;
                         case 9:
-                            data.q2 = (double)Convert.ToDouble(m.Groups["m"].Value, provider);
+                            data.q2 = Convert.ToDouble(m.Groups["m"].Value, provider);
                             break;
                         case 10:
-                            data.q3 = (double)Convert.ToDouble(m.Groups["m"].Value, provider);
+                            data.q3 = Convert.ToDouble(m.Groups["m"].Value, provider);
                             break;
                         case 11:
-                            data.dp1 = (double)Convert.ToDouble(m.Groups["m"].Value, provider);
+                            data.dp1 = Convert.ToDouble(m.Groups["m"].Value, provider);
                             break;
                         case 12:
-                            data.dp2 = (double)Convert.ToDouble(m.Groups["m"].Value, provider);
+                            data.dp2 = Convert.ToDouble(m.Groups["m"].Value, provider);
                             break;
                         case 13:
-                            data.dp3 = (double)Convert.ToDouble(m.Groups["m"].Value, provider);
+                            data.dp3 = Convert.ToDouble(m.Groups["m"].Value, provider);
                             break;
                         case 14:
-                            data.p11 = (double)Convert.ToDouble(m.Groups["m"].Value, provider);
+                            data.p11 = Convert.ToDouble(m.Groups["m"].Value, provider);
                             break;
                         case 15:
-                            data.p22 = (double)Convert.ToDouble(m.Groups["m"].Value, provider);
+                            data.p22 = Convert.ToDouble(m.Groups["m"].Value, provider);
                             break;
                         case 16:
-                            data.p31 = (double)Convert.ToDouble(m.Groups["m"].Value, provider);
+                            data.p31 = Convert.ToDouble(m.Groups["m"].Value, provider);
                             break;
                     }
                 }

@@ -57,7 +57,7 @@ namespace HWTCLib
             // Every field after "SAND" is parsed into a fresh list. A non-numeric field throws out
             // of Extract rather than making it return false, and the same missing-tag rule as RIG
             // applies.
-            data.CopyFrom(mc.Cast<Match>().Skip(1).Select(v => (double)Convert.ToDouble(v.Groups["m"].Value, provider)));
+            data.CopyFrom(mc.Cast<Match>().Skip(1).Select(v => Convert.ToDouble(v.Groups["m"].Value, provider)));
 
             return true;
         }

@@ -64,15 +64,12 @@ namespace HWTCLib
 		/// </summary>
 		public bool Extract(string line, HWTCStat data)
 		{
-			int stat_line_begin;
 			// Call Filter first, because a line without "STAT" makes Substring throw.
-			stat_line_begin = line.IndexOf("STAT");
+			int stat_line_begin = line.IndexOf("STAT");
 			line = line.Substring(stat_line_begin);
 			
 			System.Text.RegularExpressions.MatchCollection matches = _regex.Matches(line);
 
-			int temp_int;
-			double temp_dbl;
 
 			int i = 0;
 			foreach (System.Text.RegularExpressions.Match match in matches)
@@ -86,31 +83,25 @@ namespace HWTCLib
 						case 0:
 							break;
 						case 1:
-							temp_int = Convert.ToInt32(groupvalue);
-							data.htwc_seconds = (uint)temp_int;
+							data.htwc_seconds = (uint)Convert.ToInt32(groupvalue);
 							break;
 						case 2:
-							temp_dbl = System.Convert.ToDouble(groupvalue, provider);
-							data.hwtc_TotalTapped = temp_dbl;
+							data.hwtc_TotalTapped = System.Convert.ToDouble(groupvalue, provider);
 							break;
 						case 3:
-							temp_int = Convert.ToInt32(groupvalue);
-							data.hwtc_TapCounter = (uint)temp_int;
+							data.hwtc_TapCounter = (uint)Convert.ToInt32(groupvalue);
 							break;
 						case 4:
-							temp_int = Convert.ToInt32(groupvalue);
-							data.hwtc_TimeInCurrentState = (uint)temp_int;
+							data.hwtc_TimeInCurrentState = (uint)Convert.ToInt32(groupvalue);
 							break;
 						case 5:
-							temp_int = Convert.ToInt32(groupvalue);
-							data.hwtc_ErrorCounter = (uint)temp_int;
+							data.hwtc_ErrorCounter = (uint)Convert.ToInt32(groupvalue);
 							break;
 						default:
 							// Fields past the last alarm counter are ignored.
 							if (i >= 6 && i < (6 + HWTCStat.ALARM_COUNT))
 							{
-								temp_int = Convert.ToInt32(groupvalue);
-								data.hwtc_Counters[i - 6] = (uint)temp_int;
+								data.hwtc_Counters[i - 6] = (uint)Convert.ToInt32(groupvalue);
 							}
 							break;
 					}
@@ -130,7 +121,7 @@ namespace HWTCLib
 
 		public bool Filter(string message)
 		{								
-			return (message.Contains("STAT") ? true : false);
+			return message.Contains("STAT");
 		}
 
 		private static readonly System.Text.RegularExpressions.Regex _regex = new System.Text.RegularExpressions.Regex("(?:\"(?<m>[^\"]*)\")|(?<m>[^,]+)", System.Text.RegularExpressions.RegexOptions.Singleline | System.Text.RegularExpressions.RegexOptions.Compiled);

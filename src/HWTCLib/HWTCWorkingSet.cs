@@ -310,7 +310,7 @@ namespace HWTCLib
             _Stats.hwtc_ErrorCounter = 0;
             _Stats.hwtc_TapCounter = 0;
             _Stats.hwtc_TimeInCurrentState = 0;
-            _Stats.hwtc_TotalTapped = (double) 0.0;
+            _Stats.hwtc_TotalTapped = 0.0;
         }
 
         /// <summary>

@@ -889,7 +889,7 @@ namespace HWTCLib
             ullIntValue = Convert.ToInt32(intValue);
 
             byte[] data = new byte[] { /* Header */ 0x53, 0x59, 0x4E, 0x43, 
-                                       /* ParamType */ (byte) 0,
+                                       /* ParamType */ 0,
                                        /* Command value */ 0, 0, 0,
                                        /* Command value */ 0,
                                        /* Terminator */ 0x3B 
@@ -932,7 +932,7 @@ namespace HWTCLib
             }
 
             byte[] data = new byte[] { /* Header */ 0x53, 0x59, 0x4E, 0x43, 
-                                       /* ParamType */ (byte) 0,
+                                       /* ParamType */ 0,
                                        /* Command value */ 0,
                                        /* unused */ 0, 0, 
                                        /* unused */ 0,

@@ -588,8 +588,6 @@ namespace HWTCLib
             if (_hwtcDataExtractor.Filter(message))
             {
                 HWTCData data = new HWTCData();
-                // The raw line is kept so it can be written to the CSV file.
-                string temp = message;
                 if (_hwtcDataExtractor.Extract(message, data))
                 {
                     result = ParseResult.Success;
@@ -601,7 +599,7 @@ namespace HWTCLib
                 }
                 //in case of failure?
                 lock (_fileLock)
-                    if (_FileWriter != null) _FileWriter.WriteLine(System.DateTime.Now.ToString() + "," + temp);
+                    if (_FileWriter != null) _FileWriter.WriteLine(System.DateTime.Now.ToString() + "," + message);
                 return result;
             }
             else if (_hwtcStatExtractor.Filter(message))
@@ -803,7 +801,7 @@ namespace HWTCLib
             // becomes 12.
             setpointAsInt = Convert.ToInt32(setpoint);
 
-            byte[] data = new byte[] { (byte)'S', (byte)'Y', (byte)'N', (byte)'C', 9, (byte)(0), (byte)(0), (byte)(0), (byte)(0), 59 };
+            byte[] data = new byte[] { (byte)'S', (byte)'Y', (byte)'N', (byte)'C', COMMAND_SETPOINT, 0, 0, 0, 0, 59 };
             // Negative values are sign-extended into the long, so the masks produce two's
             // complement. Example: -5.0 gives -500, sent as FF FF FE 0C.
             data[5] = (byte)(((setpointAsInt & 0xff000000) >> 24));
@@ -833,7 +831,7 @@ namespace HWTCLib
             warmupboost = warmupboost * 100;
             warmupboostAsInt = Convert.ToInt32(warmupboost);
 
-            byte[] data = new byte[] { (byte)'S', (byte)'Y', (byte)'N', (byte)'C', COMMAND_WARMUPBOOST, (byte)(0), (byte)(0), (byte)(0), (byte)(0), 59 };
+            byte[] data = new byte[] { (byte)'S', (byte)'Y', (byte)'N', (byte)'C', COMMAND_WARMUPBOOST, 0, 0, 0, 0, 59 };
             data[5] = (byte)(((warmupboostAsInt & 0xff000000) >> 24));
             data[6] = (byte)(((warmupboostAsInt & 0x00ff0000) >> 16));
             data[7] = (byte)(((warmupboostAsInt & 0x0000ff00) >> 8));
@@ -863,7 +861,7 @@ namespace HWTCLib
                 pressureAsInt = 0xffffffff;
             }
 
-            byte[] data = new byte[] { (byte)'S', (byte)'Y', (byte)'N', (byte)'C', COMMAND_PRESSURE, (byte)(0), (byte)(0), (byte)(0), (byte)(0), 59 };
+            byte[] data = new byte[] { (byte)'S', (byte)'Y', (byte)'N', (byte)'C', COMMAND_PRESSURE, 0, 0, 0, 0, 59 };
             data[5] = (byte)(((pressureAsInt & 0xff000000) >> 24));
             data[6] = (byte)(((pressureAsInt & 0x00ff0000) >> 16));
             data[7] = (byte)(((pressureAsInt & 0x0000ff00) >> 8));
@@ -897,10 +895,9 @@ namespace HWTCLib
         public int Command_SetLegionella(HWTCParam.EcoModeEnum EcoMode)
         {
 
-            byte LegionellaAsByte = 0;
-            LegionellaAsByte = (byte)EcoMode;
+            byte LegionellaAsByte = (byte)EcoMode;
 
-            byte[] data = new byte[] { (byte)'S', (byte)'Y', (byte)'N', (byte)'C', COMMAND_LEGIONELLA, (byte)(0), (byte)(0), (byte)(0), (byte)(0), 59 };
+            byte[] data = new byte[] { (byte)'S', (byte)'Y', (byte)'N', (byte)'C', COMMAND_LEGIONELLA, 0, 0, 0, 0, 59 };
             // The mode goes as a single byte in the first value position. The other three stay 0.
             data[5] = LegionellaAsByte;
 
@@ -954,10 +951,10 @@ namespace HWTCLib
 										(byte)'N',
 										(byte)'C',
 										COMMAND_STORE,
-										(byte)(0),
-										(byte)(0),
-										(byte)(0),
-										(byte)(0),
+										0,
+										0,
+										0,
+										0,
 										59
 									};
             if (!SendData(data))
@@ -986,10 +983,10 @@ namespace HWTCLib
 										(byte)'N',
 										(byte)'C',
 										COMMAND_GETPARAM,
-										(byte)(0),
-										(byte)(0),
-										(byte)(0),
-										(byte)(0),
+										0,
+										0,
+										0,
+										0,
 										59
 									};
             if (!SendData(data))
@@ -1024,10 +1021,10 @@ namespace HWTCLib
 										(byte)'N',
 										(byte)'C',
 										0,
-										(byte)(0),
-										(byte)(0),
-										(byte)(0),
-										(byte)(0),
+										0,
+										0,
+										0,
+										0,
 										59
 		                             };
 			data[4] = commands[number];
@@ -1058,10 +1055,10 @@ namespace HWTCLib
 										(byte)'N',
 										(byte)'C',
 										COMMAND_SANBOXRESTART,
-										(byte)(0),
-										(byte)(0),
-										(byte)(0),
-										(byte)(0),
+										0,
+										0,
+										0,
+										0,
 										59
 									};
 
@@ -1083,10 +1080,9 @@ namespace HWTCLib
         /// </summary>
         public int Command_SendInt32(byte command, int intValue)
         {
-            long intValueAsInt = 0;
-            intValueAsInt = Convert.ToInt32(intValue);
+            long intValueAsInt = intValue;
 
-            byte[] data = new byte[] { (byte)'S', (byte)'Y', (byte)'N', (byte)'C', 0, (byte)(0), (byte)(0), (byte)(0), (byte)(0), 59 };
+            byte[] data = new byte[] { (byte)'S', (byte)'Y', (byte)'N', (byte)'C', 0, 0, 0, 0, 0, 59 };
             data[4] = command;
             data[5] = (byte)(((intValueAsInt & 0xff000000) >> 24));
             data[6] = (byte)(((intValueAsInt & 0x00ff0000) >> 16));
@@ -1123,7 +1119,7 @@ namespace HWTCLib
             if (bValue) Value = 1;
             else Value = 0;
 
-            byte[] data = new byte[] { (byte)'S', (byte)'Y', (byte)'N', (byte)'C', 0, (byte)(0), (byte)(0), (byte)(0), (byte)(0), 59 };
+            byte[] data = new byte[] { (byte)'S', (byte)'Y', (byte)'N', (byte)'C', 0, 0, 0, 0, 0, 59 };
             data[4] = command;
             data[5] = Value;
 
@@ -1185,7 +1181,7 @@ namespace HWTCLib
             if (mode) Boost = 1;
             else Boost = 0;
 
-            byte[] data = new byte[] { (byte)'S', (byte)'Y', (byte)'N', (byte)'C', COMMAND_SETHEPROTECTIONMODE, (byte)(0), (byte)(0), (byte)(0), (byte)(0), 59 };
+            byte[] data = new byte[] { (byte)'S', (byte)'Y', (byte)'N', (byte)'C', COMMAND_SETHEPROTECTIONMODE, 0, 0, 0, 0, 59 };
             data[5] = Boost;
 
             if (!SendData(data))

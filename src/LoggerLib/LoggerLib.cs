@@ -58,7 +58,7 @@ namespace LoggerLib
             try
             {
                 FileInfo fi = new FileInfo(m_strFile);
-                if (m_nNumCyclicFiles > 0 && fi.Length > (long)m_nMaxFileSize)
+                if (m_nNumCyclicFiles > 0 && fi.Length > m_nMaxFileSize)
                 {
                     // shift
                     this.Close();
